@@ -271,7 +271,7 @@ public partial class Squad : MonoBehaviour
     private static readonly Regex Apps = new(@"^(\d+)(?:\s*\((\d+)\))?$");
     private static readonly HashSet<string> _dateCols = new();
 
-    static readonly List<(VisualElement row, string line)> _rowEls = new();
+    static readonly List<(VisualElement row, string who)> _rowEls = new();
 
     private static readonly Dictionary<string, string> _ages = new(), _wages = new();
     /// <summary>
@@ -300,7 +300,7 @@ public partial class Squad : MonoBehaviour
     private static readonly HashSet<string> _selected = new();
     private static readonly List<VisualElement> _tiles = new();
     private static int _reconDiffAt = -1;
-    private static readonly List<(string, bool)> _slotState = new();
+    private static readonly List<(string slot, bool filled)> _slotState = new();
 
     /// <summary>
     /// Sorts changes bad first, then warn, then any other tone, with good last.

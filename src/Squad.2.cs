@@ -103,7 +103,7 @@ public partial class Squad : MonoBehaviour
             if (plain.Length > 0)
             {
                 cell.Bits.Add(new Bit { K = Kind.Text, Text = plain });
-                Dossier.View.Fonts.Learn(e);
+                Dossier.View.Fonts.Learn(e, display: false);
             }
             return;
         }
@@ -220,6 +220,23 @@ public partial class Squad : MonoBehaviour
         return null;
     }
 
+    /// <summary>Who a row is: the name it shows, which is the key the memory,
+    /// the links and the selection know him by. Null without a name column.</summary>
+    private static string WhoOf(Row r, Data d)
+    {
+        var c = d.Cols.FindIndex(x => x.Id == "portrait-name");
+        return c >= 0 && c < r.Cells.Count ? First(r.Cells[c]) : null;
+    }
+
+    /// <summary>What the row's position picker shows ("GK", "S3", "-"); a
+    /// view without the picker column falls back on the one remembered.</summary>
+    private static string PickedOf(Row r, Data d, string who)
+    {
+        var c = d.Cols.FindIndex(x => x.Id == "position-dropdown");
+        if (c >= 0 && c < r.Cells.Count) return First(r.Cells[c]);
+        return who == null ? null : Mem(who, "position-dropdown");
+    }
+
     /// <summary>The pitch line a position's first section belongs on.</summary>
     internal static int Line(string pos)
     {
@@ -279,7 +296,7 @@ public partial class Squad : MonoBehaviour
         // Last frame's rows are kept for reuse, so this frame builds from
         // parts already made rather than making new ones every rebuild.
         RowCacheStart(d);
-        var shown = d.Rows.FindAll(r => Filter(r, d));
+        var shown = d.Rows.FindAll(r => Shown(r, d));
         if (Order == 1)
         {
             var xi = shown.FindAll(r => XI(d, r));
@@ -304,6 +321,23 @@ public partial class Squad : MonoBehaviour
         // The display face's bold variant may have arrived with this data;
         // the family did at build, so a per-frame sweep would never run.
         if (Dossier.View.Fonts.NeedsSweep) { Dossier.View.Fonts.Apply(_list); Dossier.View.Fonts.Apply(_bar); }
+    }
+
+    /// <summary>The three groups of "XI first", by what the picker shows:
+    /// a slot, a bench number, or nothing.</summary>
+    private static bool XI(Data d, Row r) => InXI(PickedOf(r, d, WhoOf(r, d)));
+    private static bool Subs(Data d, Row r) => Sub(PickedOf(r, d, WhoOf(r, d)));
+    private static bool Others(Data d, Row r) => !XI(d, r) && !Subs(d, r);
+
+    /// <summary>One group of the list: a heading line with the group's note,
+    /// then its rows. A group with no rows draws nothing, not even its heading.</summary>
+    private static void Header(string title, List<Row> rows)
+    {
+        if (rows.Count == 0) return;
+        var h = Box(_body, "calmdark-squad__group");
+        L(h, "calmdark-squad__group-title calmdark-dossier--display", title);
+        L(h, "calmdark-squad__group-note", GroupNote(rows, _lastData));
+        foreach (var r in rows) DrawRow(r, _lastData);
     }
 
     /// <summary>

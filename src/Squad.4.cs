@@ -9,7 +9,7 @@ using BepInEx.Core.Logging.Interpolation;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using SI.Bindable;
-using CalmDark.Dossier;
+using static CalmDark.Dossier.View;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -182,6 +182,9 @@ namespace CalmDark {
 
         static string Mem(string who, string id) => _mem != null && _mem.TryGetValue(who, out var c) && c.TryGetValue(id, out var v) ? v : null;
 
+        /// The last word of the shown name, which is what the notes and the strip call a player.
+        static string Surname(string who) => string.IsNullOrEmpty(who) ? "" : who.Trim().Split(' ')[^1];
+
         /// Press the player's own name link — that's the only honest navigation we have.
         static void Open(string who) {
             // A link whose element has left the panel is ignored rather than invoked.
@@ -223,8 +226,8 @@ namespace CalmDark {
                     all.Add(new Change { Who = id, Mark = "▸", What = old + " → " + v, Tone = "info" });
                 }
             }
-            // List.Sort is not stable, so changes of equal Bias may swap places between calls.
-            all.Sort((x, y) => Bias(x).CompareTo(Bias(y)));
+            // List.Sort is not stable, so changes of equal rank may swap places between calls.
+            all.Sort((x, y) => ToneRank(x).CompareTo(ToneRank(y)));
             return all;
         }
 
@@ -367,6 +370,9 @@ namespace CalmDark {
 
         static bool InXI(string picked) => !string.IsNullOrEmpty(picked)
             && picked != "-" && picked != "–" && !Regex.IsMatch(picked, @"^S\d+$");
+
+        /// A bench pick: the picker's "S1", "S2"…
+        static bool Sub(string picked) => !string.IsNullOrEmpty(picked) && Regex.IsMatch(picked, @"^S\d+$");
 
         /// The thin spots and the cliff, by TYPED positions and ages — annotations, not boards.
         static List<(string, string, string)> Planning(List<string> squad, VisualElement anyAttached) {

@@ -10,7 +10,7 @@ using SI.Bindable;
 using SI.UI;
 using SI.Core;
 using FM.UI;
-using CalmDark.Dossier.View;
+using static CalmDark.Dossier.View;
 
 namespace CalmDark;
 
@@ -246,7 +246,7 @@ public partial class Squad : MonoBehaviour
             // The search looks upward first, stopping at the table. Failing that, it searches
             // breadth-first below the row, skipping the root itself because the upward walk has
             // already tested it.
-            for (var p = row.Root; p != null && p != (VisualElement)_table!; p = p.hierarchy.parent)
+            for (var p = (VisualElement)row.Root; p != null && p != (VisualElement)_table!; p = p.hierarchy.parent)
             {
                 var t = p.TryCast<FMDropTarget>();
                 if (t != null) return t;
@@ -379,7 +379,7 @@ public partial class Squad : MonoBehaviour
     private static string? DraggedSlot(Vector3 pos)
         => _pressSlot != null && (pos - _pressAt).sqrMagnitude > 8f * 8f ? _pressSlot : null;
 
-    private static (VisualElement? el, string? who) RowAt(Vector3 pos)
+    private static (VisualElement? el, string? id) RowAt(Vector3 pos)
     {
         if (_scroll == null || !_scroll.worldBound.Contains(pos)) return (null, null);
         foreach (var (el, who) in _rowEls)

@@ -8,7 +8,6 @@ using System.Text.Json;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using BepInEx.Configuration;
-using Dossier.Core;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using UnityEngine;
@@ -97,7 +96,7 @@ namespace CalmDark
             if (data == null || view == null) return -1;
             foreach (var row in data.Rows) {
                 if (WhoOf(row, data) != who || row.Root == null) continue;
-                var e = row.Root;
+                var e = (VisualElement)row.Root;
                 // Walks at most four levels up from the row root and stops at the table itself.
                 // That bounds the search to the row's nearest wrappers.
                 for (int h = 0; h < 4 && e != null && e != _table; h++, e = e.hierarchy.parent) {
@@ -264,6 +263,52 @@ namespace CalmDark
             _tiles.Clear();
             Unband();
             _side?.RemoveFromHierarchy(); _side = null; _sideBody = null; _content = null; _sideSig = null; _block = null;
+        }
+
+        // Runs on every settled read, after Remember: the strip of changes above the list, then
+        // the sidebar - This Week over the XI and the next match, and FM's own tiles it covers.
+        // The sidebar is rebuilt only when what it shows has changed.
+        private static void DrawSide(Data d) {
+            var xi = new List<(Row row, string who, string name)>();
+            var names = new List<string>();
+            var sb = new StringBuilder();
+            foreach (var r in d.Rows) {
+                var who = WhoOf(r, d);
+                if (who == null) continue;
+                names.Add(who);
+                bool inXi = XI(d, r);
+                if (inXi) xi.Add((r, who, Surname(who)));
+                sb.Append(who).Append(inXi).Append(Injured(who)).Append(Val(who, "condition"))
+                  .Append(Val(who, "sharpness")).Append(Val(who, "injury")).Append('|');
+            }
+            // The strip keeps its own signature, so it is asked on every read.
+            DrawSince(names);
+            if (_sideBody == null) return;   // no sidebar placed yet
+            var next = NextMatch();
+            var tiles = ReadTiles();
+            sb.Append(next).Append(ConWarn).Append(ShpWarn);
+            foreach (var h in tiles) {
+                sb.Append('#').Append(h.Title).Append(h.State).Append(h.Tone).Append(h.Note);
+                foreach (var (value, title) in h.Pairs) sb.Append(value).Append('=').Append(title);
+            }
+            var sig = sb.ToString();
+            if (sig == _sideSig) return;
+            _sideSig = sig;
+            _sideBody.Clear();
+            DrawHeadline(xi, names, next);
+            // Each of FM's tiles under the sidebar, as one panel: its state beside the title,
+            // toned as FM coloured it, then its note and its value/name pairs.
+            foreach (var h in tiles) {
+                var p = Panel(h.Title, h.State);
+                if (h.Tone != null) p.AddToClassList("calmdark-squad-side__panel--" + h.Tone);
+                if (h.Note != null) L(p, "calmdark-squad-side__note", h.Note);
+                foreach (var (value, title) in h.Pairs) {
+                    var pair = Box(p, "calmdark-squad-side__pair");
+                    L(pair, "calmdark-squad-side__pair-label", title);
+                    L(pair, "calmdark-squad-side__pair-value", value);
+                }
+            }
+            if (Dossier.View.Fonts.NeedsSweep) Dossier.View.Fonts.Apply(_sideBody);
         }
 
         // Reads what each tile shows: its header, state, note and value/name pairs.

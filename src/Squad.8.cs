@@ -18,6 +18,8 @@ namespace CalmDark;
 public partial class Squad : MonoBehaviour
 {
     private static bool Flagged(Row r) => r.Cells.Exists(c => c.Bits.Exists(b => b.K == Kind.Chip));
+    // injured when FM's "Inj" chip is among the team chips remembered for him
+    private static bool Injured(string? who) => who != null && (Mem(who, "inf-team") ?? "").Split(' ').Contains("Inj");
     private static bool Shown(Row r, Data d) // "all" is applied by the caller
     {
         string? who = WhoOf(r, d);
@@ -186,6 +188,17 @@ public partial class Squad : MonoBehaviour
             System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : (double?)null;
     }
 
+    // one section of the side panel: a title in the display face and an
+    // optional quiet note beside it; the caller fills in the rest
+    private static VisualElement Panel(string title, string? note)
+    {
+        VisualElement p = Box(_sideBody, "calmdark-squad-side__panel");
+        VisualElement h = Box(p, "calmdark-squad-side__head");
+        L(h, "calmdark-squad-side__title calmdark-dossier--display", title);
+        if (note != null) L(h, "calmdark-squad-side__muted", note);
+        return p;
+    }
+
     private static void DrawHeadline(List<(Row row, string who, string name)> xi, List<string> names, string? next)
     {
         VisualElement panel = Panel(Tr.T("THIS WEEK", "This Week"), next);
@@ -263,6 +276,17 @@ public partial class Squad : MonoBehaviour
         b.SimulateButtonClick(false);
         if (Plugin.Debug) Plugin.L.LogInfo($"squad: pressed FM's {text} chip");
         Burst();
+    }
+
+    // FM's hover text for a chip goes on ours: the tooltip of the element FM
+    // wired it to, or of the first piece under it carrying one; a chip with
+    // none is logged once
+    private static void Tip(Label chip, VisualElement fmChip)
+    {
+        List<VisualElement> found = new();
+        All(fmChip, e => !string.IsNullOrEmpty(e.tooltip), found, 6);
+        if (found.Count > 0) { chip.tooltip = found[0].tooltip; return; }
+        if (Plugin.Debug && !_tipLogged) { _tipLogged = true; Plugin.L.LogInfo($"squad: no tooltip on FM's chip {Desc(fmChip)}"); }
     }
 
     // the statuses ride under FM's chip: hovering the cell expands FM's own

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using BepInEx.Logging;
-using Dossier.View;
+using static CalmDark.Dossier.View;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -419,11 +419,11 @@ namespace CalmDark
         private static void Marks()
         {
             if (_bar == null) return;
-            Mark("squad-byline", Order == 0);
-            Mark("squad-xifirst", Order == 1);
-            Mark("squad-fmorder", Order == 2);
-            Mark("squad-ours", !_showFM);
-            Mark("squad-fm", _showFM);
+            SetChipOn("squad-byline", Order == 0);
+            SetChipOn("squad-xifirst", Order == 1);
+            SetChipOn("squad-fmorder", Order == 2);
+            SetChipOn("squad-ours", !_showFM);
+            SetChipOn("squad-fm", _showFM);
             var seg = PitchStore.Find(_bar, x => x.name == "squad-byline", 4)?.hierarchy.parent;
             // The order chips apply only to our list, so their group is hidden while FM's table
             // shows.
@@ -452,7 +452,7 @@ namespace CalmDark
                         && h?.TextLabel != null)
                     {
                         title = Faces.Plain(h.TextLabel.text);
-                        Fonts.Learn(h.TextLabel);
+                        Fonts.Learn(h.TextLabel, display: false);
                     }
                     d.Cols.Add(new Col { Id = id, Title = title, W = 60, Sort = SortOf(h) });
                     src.Add(c);
@@ -484,7 +484,7 @@ namespace CalmDark
 
                         if (i < cells.Count)
                         {
-                            Bits(cells[i], cell);
+                            Bits(cells[i], cell, 0);
                             // The first real row gives each column its width.
                             float cw = cells[i].layout.width;
                             // Width comes from the first row kept; columns whose cell is missing
