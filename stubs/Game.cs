@@ -9,7 +9,7 @@ namespace SI.Bindable
 {
     using SI.Core;
 
-    public class SIText : TextElement
+    public partial class SIText : TextElement
     {
         public enum TextCaseType { None, ToUpper, ToLower }
         string _shown = "";
@@ -25,7 +25,7 @@ namespace SI.Bindable
         string Link => System.Text.RegularExpressions.Regex.Match(text, "<link=\"?([^\">]*)").Groups[1].Value;
     }
 
-    public class SIButton : VisualElement
+    public partial class SIButton : VisualElement
     {
         /// <summary>Presses the button: prints which, then raises its click.</summary>
         public void SimulateButtonClick(bool playSound)
@@ -38,7 +38,7 @@ namespace SI.Bindable
         public Action<SIButton>? Pressed;
     }
 
-    public class SIGradient : VisualElement
+    public partial class SIGradient : VisualElement
     {
         public Color m_startColour, m_endColour;
         public SIGradient() { generateVisualContent += OnGenerateVisualContent; }
@@ -49,7 +49,7 @@ namespace SI.Bindable
         internal override string? Shown => $"#{ColorUtility.ToHtmlStringRGBA(m_startColour)} -> #{ColorUtility.ToHtmlStringRGBA(m_endColour)}";
     }
 
-    public class SIDropdown : VisualElement
+    public partial class SIDropdown : VisualElement
     {
         public delegate void DropdownClosed();
         public Bindings? m_bindingSubsystem = Bindings.Game;
@@ -59,7 +59,7 @@ namespace SI.Bindable
     }
 
     /// <summary>A value of the game's data layer: text, a record, a list, or null.</summary>
-    public class TypedValue : Il2CppSystem.Object
+    public partial class TypedValue : Il2CppSystem.Object
     {
         readonly Il2CppSystem.Object? _obj; readonly string? _text;
         public TypedValue(string? text) { _text = text; }
@@ -71,7 +71,7 @@ namespace SI.Bindable
         sealed class Boxed : Il2CppSystem.Object { readonly string _t; public Boxed(string t) { _t = t; } public override string ToString() => _t; }
     }
 
-    public class BindingSubsystem : Il2CppSystem.Object
+    public partial class BindingSubsystem : Il2CppSystem.Object
     {
         /// <summary>Binds, hears the value once, and unbinds.</summary>
         public void BindOneShot(ref Bindings.Key root, ref Il2CppSystem.ReadOnlySpan<char> path, Il2CppSystem.Object owner, Bindings.ValueChangedCallback cb)
@@ -83,7 +83,7 @@ namespace SI.Bindable
     }
 
     /// <summary>The game's bindings: paths under a key answer from the values the screen files give.</summary>
-    public class Bindings : BindingSubsystem
+    public partial class Bindings : BindingSubsystem
     {
         public delegate void ValueChangedCallback(Key key, TypedValue value);
         public struct Key
@@ -156,41 +156,41 @@ namespace SI.Bindable
         }
     }
 
-    public class BindingRoot : VisualElement
+    public partial class BindingRoot : VisualElement
     {
         Bindings.Key? _key;
         public Bindings.Key Key => _key ??= Bindings.NewKey();
     }
 
-    public class StreamedListView : VisualElement
+    public partial class StreamedListView : VisualElement
     {
         public BindingSubsystem RequireBindings() => Bindings.Game;
     }
 
-    public class StreamedTable : StreamedListView
+    public partial class StreamedTable : StreamedListView
     {
-        public class Cell : VisualElement { public ContextMenuManipulator? ContextMenuManipulator; }
-        public class Header : Il2CppSystem.Object
+        public partial class Cell : VisualElement { public ContextMenuManipulator? ContextMenuManipulator; }
+        public partial class Header : Il2CppSystem.Object
         {
             public SIText? TextLabel; public VisualElement? m_sortIcon; public VisualElement? Root;
         }
-        public class Column : Il2CppSystem.Object
+        public partial class Column : Il2CppSystem.Object
         {
             public string ColumnID = ""; public Il2CppSystem.Collections.Generic.List<VisualElement> Cells = new();
         }
-        public class View : Il2CppSystem.Object
+        public partial class View : Il2CppSystem.Object
         {
             public string _SerialisedName_k__BackingField = ""; public bool _IsCustomView_k__BackingField;
         }
-        public class RowEntry : Il2CppSystem.Object { public BindingRoot? Item1; public int Item2; }
-        public class Virtualisation : Il2CppSystem.Object
+        public partial class RowEntry : Il2CppSystem.Object { public BindingRoot? Item1; public int Item2; }
+        public partial class Virtualisation : Il2CppSystem.Object
         {
             public readonly StreamedTable Table;
             public Virtualisation(StreamedTable t) { Table = t; }
             public void UpdateSelection(bool select, bool range, int index) => Game.Print($"StreamedTable.UpdateSelection({select.ToString().ToLowerInvariant()}, {range.ToString().ToLowerInvariant()}, {index})");
             public int GetActiveElementIndex(VisualElement e) { var r = Table.m_rows; for (int i = 0; i < r.Count; i++) if (r[i].Item1 == e) return r[i].Item2; return -1; }
         }
-        public class ListView : Il2CppSystem.Object { public void ClearSelection() => Game.Print("StreamedTable.ClearSelection"); }
+        public partial class ListView : Il2CppSystem.Object { public void ClearSelection() => Game.Print("StreamedTable.ClearSelection"); }
 
         public int ItemCount => m_rows.Count;
         public Il2CppSystem.Collections.Generic.List<string> m_columnIDs = new();
@@ -208,7 +208,7 @@ namespace SI.Bindable
         public void OnHeaderClicked(string id, int button) => Game.SortTable(this, id);
     }
 
-    public class ExpandingList : VisualElement
+    public partial class ExpandingList : VisualElement
     {
         public SI.UI.FloatingElement? m_floatingElement;
         public bool m_mouseOverFloatingElement;
@@ -216,13 +216,13 @@ namespace SI.Bindable
         public void Close() { Game.Print($"ExpandingList.Close {name}"); m_floatingElement?.Hide(); }
     }
 
-    public class Tooltip : VisualElement
+    public partial class Tooltip : VisualElement
     {
         public static Tooltip? s_visuals;
         public void Hide() { }
     }
 
-    public class ContextMenuManipulator : Il2CppSystem.Object
+    public partial class ContextMenuManipulator : Il2CppSystem.Object
     {
         public void OpenOnShortcutEvent(EventBase e) => Game.Print("cell menu opened");
     }
@@ -230,13 +230,13 @@ namespace SI.Bindable
 
 namespace SI.Bindable.Charts
 {
-    public class SILineChart : VisualElement
+    public partial class SILineChart : VisualElement
     {
-        public class Series : Il2CppSystem.Object { public Il2CppSystem.Collections.Generic.List<double?> DataPoints = new(); }
+        public partial class Series : Il2CppSystem.Object { public Il2CppSystem.Collections.Generic.List<double?> DataPoints = new(); }
         public Il2CppSystem.Collections.Generic.List<Series> m_series = new();
     }
 
-    public class SIRadialGauge : VisualElement
+    public partial class SIRadialGauge : VisualElement
     {
         public float m_current, m_previous;
         public int m_radialMinValue, m_radialMaxValue = 100;
@@ -258,7 +258,7 @@ namespace SI.Core
     using SI.Bindable;
 
     /// <summary>A record of the data layer: fields keyed by property id.</summary>
-    public class Record : Il2CppSystem.Object, IEnumerable<KeyValuePair<uint, TypedValue>>
+    public partial class Record : Il2CppSystem.Object, IEnumerable<KeyValuePair<uint, TypedValue>>
     {
         readonly List<KeyValuePair<uint, TypedValue>> _fields = new();
         public void Add(string name, TypedValue v) => _fields.Add(new(PropertyID.Of(name).Id, v));
@@ -279,19 +279,19 @@ namespace SI.Core
         internal string? Name { get { lock (Ids) return Names.TryGetValue(Id, out var n) ? n : null; } }
     }
 
-    public static class IdentifierUtils
+    public static partial class IdentifierUtils
     {
         public static string? GetName<T>(PropertyID id) => id.Name;
     }
 
-    public static class BindingUtils
+    public static partial class BindingUtils
     {
         public static Bindings.Key CreateUniqueChild(Bindings b, Bindings.Key parent, Il2CppSystem.ReadOnlySpan<char> name, Il2CppSystem.Object? context) => b.Child(parent);
         public static bool TryBindWithinScope(Bindings b, ref Bindings.Key scope, ref Il2CppSystem.ReadOnlySpan<char> path, Il2CppSystem.Object owner, Bindings.ValueChangedCallback cb, ref Bindings.Key bound)
         { bound = b.Bind(ref scope, ref path, owner, cb); return true; }
     }
 
-    public static class GameSubsystems
+    public static partial class GameSubsystems
     {
         public static Il2CppSystem.Collections.Generic.Dictionary<Il2CppSystem.Type, Il2CppSystem.Object> s_typeToSubsystem = new();
     }
@@ -299,7 +299,7 @@ namespace SI.Core
 
 namespace SI.UI
 {
-    public class Image : VisualElement
+    public partial class Image : VisualElement
     {
         public string m_imageAddressableID = "";
         /// <summary>Shows the image with this addressable key.</summary>
@@ -308,16 +308,16 @@ namespace SI.UI
     }
 
     /// <summary>The game's grid cell; it hooks its own attach to the panel.</summary>
-    public class FixedAspectGridLayoutElement : VisualElement
+    public partial class FixedAspectGridLayoutElement : VisualElement
     {
         public FixedAspectGridLayoutElement() { RegisterCallback<AttachToPanelEvent>(AttachToPanelCallback); }
         [MethodImpl(MethodImplOptions.NoInlining)] void AttachToPanelCallback(AttachToPanelEvent e) { }
     }
 
-    public class DragAndDropSubsystem : Il2CppSystem.Object
+    public partial class DragAndDropSubsystem : Il2CppSystem.Object
     {
         public delegate void DragStateChanged(DragAndDropSubsystem sys);
-        public class DragState : Il2CppSystem.Object { public VisualElement? Dragged; public IDropTarget? Target; }
+        public partial class DragState : Il2CppSystem.Object { public VisualElement? Dragged; public IDropTarget? Target; }
         /// <summary>The game has one drag system; wrappers over its pointer share its state.</summary>
         static readonly DragState Shared = new();
         static DragStateChanged? _changed;
@@ -341,13 +341,13 @@ namespace SI.UI
         }
     }
 
-    public class IDropTarget : Il2CppSystem.Object
+    public partial class IDropTarget : Il2CppSystem.Object
     {
         public IDropTarget() { }
         public IDropTarget(IntPtr p) : base(p) { }
     }
 
-    public class FloatingElement : VisualElement
+    public partial class FloatingElement : VisualElement
     {
         public enum Anchor { TopLeft, BottomLeft, TopRight, BottomRight }
         public bool IsVisible { get; private set; }
@@ -356,13 +356,13 @@ namespace SI.UI
         public void ConfigureFullScreenFloatingBlock(bool on) { }
     }
 
-    public static class ContextMenuDescriptionManipulator
+    public static partial class ContextMenuDescriptionManipulator
     {
         public static void PopulateEvent(EventBase e, VisualElement? header, FloatingElement.Anchor anchor, CascadingMenu.CascadeDirection dir, bool b)
             => Game.Print($"column menu for {header?.name}");
     }
 
-    public class CascadingMenu : VisualElement
+    public partial class CascadingMenu : VisualElement
     {
         public enum CascadeDirection { Left, Right }
     }
@@ -372,7 +372,7 @@ namespace FM.UI
 {
     using SI.Bindable;
 
-    public class FMTacticsPanel : VisualElement
+    public partial class FMTacticsPanel : VisualElement
     {
         /// <summary>The position the game picks by itself when the player has none selected.</summary>
         public int DefaultIndex { get; set; }
@@ -384,7 +384,7 @@ namespace FM.UI
         }
     }
 
-    public class FMTacticsShirt : VisualElement
+    public partial class FMTacticsShirt : VisualElement
     {
         [MethodImpl(MethodImplOptions.NoInlining)] public void BindToData() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnPlayerIndexChanged() { }
@@ -393,7 +393,7 @@ namespace FM.UI
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnGoalKeeperDataChanged() { }
     }
 
-    public class FMDropTarget : VisualElement
+    public partial class FMDropTarget : VisualElement
     {
         /// <summary>The slot dropped here takes this row's player.</summary>
         public Action<VisualElement>? Accepted;
@@ -403,19 +403,19 @@ namespace FM.UI
         internal void Accept(VisualElement dragged) { Game.Print($"dropped {dragged.name} on {name}"); Accepted?.Invoke(dragged); }
     }
 
-    public class FMDraggableObject : VisualElement
+    public partial class FMDraggableObject : VisualElement
     {
         public void OnStartDrag() => Game.Drag?.StartDrag(this);
     }
 
-    public class FMPitchIndicator : VisualElement { }
-    public class FMPitchPositionIcon : VisualElement { public uint m_mask; }
+    public partial class FMPitchIndicator : VisualElement { }
+    public partial class FMPitchPositionIcon : VisualElement { public uint m_mask; }
 }
 
 namespace FM.UI.Elements
 {
-    public class Toggle : UnityEngine.UIElements.Toggle { }
-    public class UIElementCache { }
+    public partial class Toggle : UnityEngine.UIElements.Toggle { }
+    public partial class UIElementCache { }
 }
 
 namespace FM.UI.Kit { }
