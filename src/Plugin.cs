@@ -49,6 +49,7 @@ namespace CalmDark
             AddComponent<Squad>();
             // The probe exists only when diagnostics are on; Squad does not depend on it.
             if (Debug) AddComponent<SquadProbe>();
+            MacQuit.Arm();
             L.LogInfo($"Calm Dark v{Version}: club-coloured gradients blended into graphite; profile position picks remembered per player; faces on the tactics pitch; Director card in place of the start screen banner");
         }
     }
