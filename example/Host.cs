@@ -77,6 +77,20 @@ public class Host
         if (button == 0) e.SendEvent(ClickEvent.GetPooled(EventType.MouseUp, at, Vector2.zero, button, 1, mods, 0));
     }
 
+    /// <summary>The pointer comes over the element: it and each ancestor get an enter, as the engine sends them.</summary>
+    public void Hover(VisualElement e) { for (var a = e; a != null; a = a.hierarchy.parent) a.SendEvent(PointerEnterEvent.GetPooled(EventType.MouseDown, e.worldBound.center, Vector2.zero, 0, 0, EventModifiers.None, 0)); }
+    /// <summary>The pointer leaves the element and its ancestors.</summary>
+    public void Leave(VisualElement e) { for (var a = e; a != null; a = a.hierarchy.parent) a.SendEvent(PointerLeaveEvent.GetPooled(EventType.MouseUp, e.worldBound.center, Vector2.zero, 0, 0, EventModifiers.None, 0)); }
+
+    /// <summary>A press on one element, the pointer moved onto another (held), then released there unless told not to.</summary>
+    public void Drag(VisualElement from, VisualElement to, bool release = true)
+    {
+        from.SendEvent(PointerDownEvent.GetPooled(EventType.MouseDown, from.worldBound.center, Vector2.zero, 0, 1, EventModifiers.None, 0));
+        to.SendEvent(new PointerMoveEvent { position = to.worldBound.center, pressedButtons = 1 });
+        if (release) Release(to);
+    }
+    public void Release(VisualElement at) => at.SendEvent(PointerUpEvent.GetPooled(EventType.MouseUp, at.worldBound.center, Vector2.zero, 0, 1, EventModifiers.None, 0));
+
     public string Tree() => Screens.Print(Root);
 
     /// <summary>Runs a script: one step a line (see example/scripts/README in the project's README).</summary>
@@ -104,6 +118,10 @@ public class Host
                 case "rightclick": Click(Find(arg), 1); break;
                 case "ctrlclick": Click(Find(arg), 0, EventModifiers.Control); break;
                 case "shiftclick": Click(Find(arg), 0, EventModifiers.Shift); break;
+                case "hover": Hover(Find(arg)); break;
+                case "leave": Leave(Find(arg)); break;
+                case "drag": var ft = arg.Split(" > "); Drag(Find(ft[0].Trim()), Find(ft[1].Trim())); break;
+                case "file": var fa = arg.Split(' ', 2); var to = Path.Combine(BepInEx.Paths.PluginPath, fa[0]); Directory.CreateDirectory(Path.GetDirectoryName(to)!); File.Copy(Path.Combine(Here, "screens", fa[1]), to, true); break;
                 case "tree": Console.Write(Tree()); break;
                 default: throw new InvalidDataException($"unknown step: {line}");
             }

@@ -441,11 +441,12 @@ namespace CalmDark
                     // values stored under column ids.
                     string key = "@" + kv.Key;
                     // _memDirty is set only when a value is new or changed, so an unchanged table
-                    // does not cause a save.
+                    // does not cause a save; a new value redraws the list on the next read.
                     if (!kept.TryGetValue(key, out string old) || old != kv.Value)
                     {
                         kept[key] = kv.Value;
                         _memDirty = true;
+                        _sig = null;
                     }
                 }
 

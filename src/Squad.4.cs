@@ -174,8 +174,8 @@ namespace CalmDark {
                     // An empty cell keeps the last remembered value instead of erasing it.
                     if (v == null) continue;
                     // The memory is only dirtied by an actual difference, so an unchanged visit
-                    // writes nothing.
-                    if (!cols.TryGetValue(col, out var prev) || prev != v) { cols[col] = v; _memDirty = true; }
+                    // writes nothing; the list, drawn from it, is drawn again on the next read.
+                    if (!cols.TryGetValue(col, out var prev) || prev != v) { cols[col] = v; _memDirty = true; _sig = null; }
                 }
             }
         }

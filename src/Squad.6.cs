@@ -86,8 +86,8 @@ public partial class Squad : MonoBehaviour
         else
             assigned = PickSlot(pid, slot);
         // Moving on to the next slot happens only when the drop took effect and the dropped slot
-        // was the armed one.
-        if (!assigned || _arm != slot) return;
+        // was the armed one, or none was armed.
+        if (!assigned || (_arm != null && _arm != slot)) return;
 
         // The armed slot is filled now, so arm the next empty one.
         string next = EmptySlots().FirstOrDefault(x => x != slot);

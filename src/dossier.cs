@@ -196,11 +196,11 @@ public class Dossier : MonoBehaviour
 
     void Update()
     {
-        if (!On)
-            return;
         // Cost is flushed before the On check would return, so each frame's timings are reported
         // once.
         Cost.Flush();
+        if (!On)
+            return;
         try
         {
             Keys.Wire();
@@ -220,6 +220,8 @@ public class Dossier : MonoBehaviour
                     View.GiveBack();
                 else if (_root != null && _last != null)
                     View.Adopt(_root, _last);
+                // _last read FM's widgets in our box, not back in its card: a read now finds them.
+                Burst();
                 Plugin.L.LogInfo($"dossier: Ctrl+F7, {(_showFM ? "FM's view" : "the dossier")}");
             }
             if (_safe == null || _safe.panel == null || _root == null)
@@ -415,6 +417,11 @@ public class Dossier : MonoBehaviour
                  .Append(Live.CaMin).Append(Live.CaMax).Append(Live.PaMin).Append(Live.PaMax);
                 foreach (var kv in Live.Per90)
                     b.Append(kv.Key).Append(kv.Value);
+                // The spider and the coach report answer on bindings of their own (Fill draws them).
+                var co = Live.Coach;
+                b.Append(Live.Spider.Count).Append(co.Answered).Append(co.Scouted).Append(co.Author).Append(co.Job)
+                 .Append(co.Date).Append(co.Grade).Append(co.Ability).Append(co.Potential).Append(co.BestRole)
+                 .Append(co.Position).Append(co.Pros.Count).Append(co.Cons.Count);
             }
             foreach (var r in Rows)
                 b.Append(r.Group).Append(r.Name).Append(r.Value).Append(r.Key ? "*" : "").Append(';');

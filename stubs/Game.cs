@@ -100,6 +100,7 @@ namespace SI.Bindable
         readonly Dictionary<uint, uint> _parent = new();
         readonly Dictionary<uint, (uint Scope, string Path, ValueChangedCallback Cb)> _bound = new();
         readonly List<uint> _due = new();
+        int _markedAt = -1;
         /// <summary>Frames before an answer arrives (the game answers later, not at once).</summary>
         public static int AnswerDelay = 1;
 
@@ -130,7 +131,8 @@ namespace SI.Bindable
         {
             var k = NewKey();
             _bound[k.Id] = (root.Id, path.Text, cb);
-            for (int i = 0; i < AnswerDelay; i++) _due.Add(uint.MaxValue);
+            // All the binds of one frame are answered together, AnswerDelay frames later.
+            if (_markedAt != UnityEngine.Time.frameCount) { _markedAt = UnityEngine.Time.frameCount; for (int i = 0; i < AnswerDelay; i++) _due.Add(uint.MaxValue); }
             _due.Add(k.Id);
             return k;
         }
@@ -192,7 +194,8 @@ namespace SI.Bindable
         }
         public partial class ListView : Il2CppSystem.Object { public void ClearSelection() => Game.Print("StreamedTable.ClearSelection"); }
 
-        public int ItemCount => m_rows.Count;
+        /// <summary>The players the table holds: its rows less the pooled ones it hides.</summary>
+        public int ItemCount => m_rows.Count(r => r.Item1?.resolvedStyle.display != DisplayStyle.None);
         public Il2CppSystem.Collections.Generic.List<string> m_columnIDs = new();
         public Il2CppSystem.Collections.Generic.Dictionary<string, Header> m_headerLookup = new();
         public Il2CppSystem.Collections.Generic.List<RowEntry> m_rows = new();
@@ -212,7 +215,7 @@ namespace SI.Bindable
     {
         public SI.UI.FloatingElement? m_floatingElement;
         public bool m_mouseOverFloatingElement;
-        public void Expand() => Game.Print($"ExpandingList.Expand {name}");
+        public void Expand() { Game.Print($"ExpandingList.Expand {name}"); ShowSoon(); }
         public void Close() { Game.Print($"ExpandingList.Close {name}"); m_floatingElement?.Hide(); }
     }
 

@@ -113,7 +113,7 @@ namespace UnityEngine.UIElements
         protected virtual void DetachFromPanel() { }
 
         // ---- layout ------------------------------------------------------------------------
-        int _layoutFor = -1; Rect _layout;
+        int _layoutFor = -1; internal Rect _layout;
         public Rect layout { get { if (_layoutFor != _version) { _layoutFor = _version; _layout = Layout.Of(this); } return _layout; } }
         public Rect worldBound
         {
@@ -199,6 +199,8 @@ namespace UnityEngine.UIElements
             if (float.IsNaN(w)) w = row || abs ? Natural(e, true) : Math.Max(0, pr.width - x);
             w = Math.Max(w, Px(r, "min-width", pr.width, 0));
             if (r.Raw("max-width") != null) w = Math.Min(w, Px(r, "max-width", pr.width, w));
+            // While the children are measured for the height, they read this element's place and width.
+            e._layout = new Rect(x, y, w, 0);
             if (float.IsNaN(h)) h = Natural(e, false, w);
             h = Math.Max(h, Px(r, "min-height", pr.height, 0));
             return new Rect(x, y, w, h);
@@ -364,7 +366,10 @@ namespace UnityEngine.UIElements
     // ---- documents and painting --------------------------------------------------------
     public class UIDocument : MonoBehaviour
     {
-        public static float ScreenWidth = 1920, ScreenHeight = 1080;
+        static float _w = 1920, _h = 1080;
+        /// <summary>The window's size; a resize lays every element out again.</summary>
+        public static float ScreenWidth { get => _w; set { _w = value; VisualElement.Changed(); } }
+        public static float ScreenHeight { get => _h; set { _h = value; VisualElement.Changed(); } }
         internal static readonly List<UIDocument> Open = new();
         public VisualElement rootVisualElement { get; }
         public UIDocument(VisualElement root) { rootVisualElement = root; Open.Add(this); root.Attach(new Panel(root)); }
