@@ -2133,7 +2133,7 @@ public class Dossier : MonoBehaviour
                 // panel.
                 _dateText = PitchStore.Find(root, e =>
                 {
-                    if (e.name == "PlayerReport") return false;   // the player's own expiry must never match
+                    if (e.name == "PlayerReport" || Faces.Up(e, x => x.name == "PlayerReport", 90) != null) return false;   // the player's own expiry must never match
                     var s = e.ClassListContains("sitext") ? e.TryCast<SIText>() : null;
                     return s != null
                         && Regex.IsMatch(Faces.Plain(s.text), @"^(\S{2,4} )?\d{1,2}[./-]\d{1,2}[./-]\d{4}$");

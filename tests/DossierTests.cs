@@ -17,8 +17,9 @@ public class DossierTests
             typeof(Dossier).GetField(f, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, -1);
         AccessTools.Field(AccessTools.Inner(typeof(Dossier), "View"), "P90Mode").SetValue(null, 0);
         English();
+        var host = Fresh.Game(skin);   // first: the position store takes its folder when first touched
         AccessTools.Field(AccessTools.TypeByName("CalmDark.PitchStore"), "_map").SetValue(null, new Dictionary<string, string>());   // picks of other games
-        return Fresh.Game(skin);
+        return host;
     }
 
     /// <summary>The language FM was last seen in is the session's: back to English.</summary>
@@ -225,8 +226,7 @@ public class DossierTests
 
         host.Click(host.Find("'3 / 5'"));
         host.RunFrames(1);
-        Assert.Contains("Deep-Lying Forward3 / 5", Texts(host, "calmdark-dossier__role--picked").Select(_ => "").Concat(
-            Screens.Descendants(host.Root).Where(e => e.ClassListContains("calmdark-dossier__role--picked")).Select(e => string.Concat(Screens.Descendants(e).OfType<Label>().Select(l => l.text)))));
+        Assert.Equal(new[] { "Advanced Forward", "Deep-Lying Forward" }, Texts(host, "calmdark-dossier__role--picked"));
 
         foreach (var (tab, view) in new[] { ("attr", "spider"), ("report", "report"), ("list", "p90"), ("pizza", "pizza") })
         {
