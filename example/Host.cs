@@ -93,7 +93,7 @@ public class Host
 
     public string Tree() => Screens.Print(Root);
 
-    /// <summary>Runs a script: one step a line (see example/scripts/README in the project's README).</summary>
+    /// <summary>Runs a script: one step a line (the steps are listed in the project's README).</summary>
     public void Run(IEnumerable<string> script)
     {
         foreach (var raw in script)
