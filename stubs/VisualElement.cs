@@ -69,7 +69,6 @@ namespace UnityEngine.UIElements
         public Il2CppSystem.Action<MeshGenerationContext>? generateVisualContent;
         /// <summary>A rect given by the screen file (relative to the parent); else the plain layout.</summary>
         public Rect? FixedRect { get; set; }
-        internal bool Dirty = true;
 
         public VisualElement() { style = new IStyle(this); resolvedStyle = new IResolvedStyle(this); }
 
@@ -96,7 +95,8 @@ namespace UnityEngine.UIElements
         public IEnumerable<string> GetClasses() => m_ClassList.ToArray();
         public void ClearClassList() { m_ClassList.Clear(); Changed(); }
 
-        public void MarkDirtyRepaint() => Dirty = true;
+        /// <summary>Nothing is cached between repaints: every repaint generates every element again.</summary>
+        public void MarkDirtyRepaint() { }
         public void SendEvent(EventBase e) { e.target ??= this; EventDispatch.Dispatch(e); }
 
         internal void Attach(IPanel? p)
@@ -414,7 +414,6 @@ namespace UnityEngine.UIElements
                 if (e.resolvedStyle.display == DisplayStyle.None) continue;
                 var ctx = new MeshGenerationContext(e);
                 e.generateVisualContent?.Invoke(ctx);
-                e.Dirty = false;
                 drawn += ctx.painter2D.Commands.Count;
             }
             return drawn;

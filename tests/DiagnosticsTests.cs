@@ -3,6 +3,7 @@ using CalmDark;
 using SI.Bindable;
 using UnityEngine;
 using Xunit;
+using static Fresh;
 
 public class DiagnosticsTests
 {
@@ -18,7 +19,6 @@ public class DiagnosticsTests
         return host;
     }
 
-    static List<string> Said => Host.Log.Select(l => l[(l.IndexOf("] ") + 2)..]).ToList();
     static List<string> Lines(string start) => Said.Where(l => l.StartsWith(start)).ToList();
 
     [Fact]

@@ -1,11 +1,11 @@
 using SI.Bindable;
 using UnityEngine;
 using Xunit;
+using static Fresh;
 
 public class LookTests
 {
     static string Shown(Host host, string what) => host.Find(what).ShownText!;
-    static List<string> Said => Host.Log.Select(l => l[(l.IndexOf("] ") + 2)..]).ToList();
 
     [Fact]
     public void ARepaintTurnsTheClubGradientsGraphiteSetsTheAccentAndDarkensTheTopBar()

@@ -2,10 +2,10 @@ using SI.Bindable;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using static Fresh;
 
 public class StartScreenTests
 {
-    static List<string> Said => Host.Log.Select(l => l[(l.IndexOf("] ") + 2)..]).ToList();
 
     [Fact]
     public void TheStartScreenGetsTheDirectorCardInTheBannersPlaceAndAClickOpensItsAddress()
