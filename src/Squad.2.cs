@@ -358,7 +358,7 @@ public partial class Squad : MonoBehaviour
         el.pickingMode = PickingMode.Position;
         if (InXI(PickedOf(r, d, who))) el.AddToClassList("calmdark-squad__row--xi");
         if (who != null && _selected.Contains(who)) el.AddToClassList("calmdark-squad__row--selected");
-        if (_arm != null && Fits(Val(who, "positions", "position"), _arm)) el.AddToClassList("calmdark-squad__row--fits");
+        if (_arm != null && who != null && Fits(Val(who, "positions", "position"), _arm)) el.AddToClassList("calmdark-squad__row--fits");
         if (who != null)
         {
             _rowEls.Add((el, who));

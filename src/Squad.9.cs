@@ -46,7 +46,7 @@ namespace CalmDark {
       var picked = PickedOf(r, d, who);
       sb.Append(who).Append('|').Append(picked).Append(InXI(picked))
         .Append(who != null && _selected.Contains(who))
-        .Append(_arm != null && Fits(Val(who, "positions", "position"), _arm)).Append('|');
+        .Append(_arm != null && who != null && Fits(Val(who, "positions", "position"), _arm)).Append('|');
       foreach (var c in r.Cells) {
         // FM elements are keyed by their native pointer, so a different underlying element gives a
         // different key even when the text is the same.

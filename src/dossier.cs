@@ -1115,9 +1115,9 @@ public class Dossier : MonoBehaviour
         }
 
         /// <summary>
-        /// "ABILITY" becomes "Ability". Empty and null pass through unchanged.
+        /// "ABILITY" becomes "Ability", and "scoring" "Scoring". Empty and null pass through unchanged.
         /// </summary>
-        static string Title(string s) => string.IsNullOrEmpty(s) ? s : s[..1] + s[1..].ToLowerInvariant();
+        static string Title(string s) => string.IsNullOrEmpty(s) ? s : char.ToUpperInvariant(s[0]) + s[1..].ToLowerInvariant();
         static readonly List<(VisualElement, VisualElement, int)> _home = new();
 
         public static void ResetSections()
@@ -1176,6 +1176,8 @@ public class Dossier : MonoBehaviour
         // nodes longer than one pass (Drop V14).
         public static void GiveBack()
         {
+            // Last taken, first back: each index was read after the ones before it had left.
+            _home.Reverse();
             foreach (var (child, from, i) in _home)
             {
                 try
@@ -2086,6 +2088,7 @@ public class Dossier : MonoBehaviour
                 head = e.Rank != null ? $"#{e.Rank} for {e.Profile}" : e.Profile;
                 why = e.Label == "SIGN" ? "Clears every rule" : Cap(e.Reason);
                 pill = e.Label;
+                fee = e.Fee;
             }
             else head = "Not on my lists yet";
             Set(root, "dossier-v-head", head, "");

@@ -106,6 +106,7 @@ public class DossierTests
         Assert.True(Off(root));
         Assert.Equal("ReportHeader", host.Find("#FrameActions").hierarchy.parent!.name);
         Assert.Equal("ReportHeader", host.Find("#StatusFlagsWidget").hierarchy.parent!.name);
+        Assert.Equal(new[] { "FrameActions", "StatusFlagsWidget" }, host.Find("#ReportHeader").Children().Select(c => c.name).TakeLast(2));
         Assert.Contains("[Info   :Calm Dark] dossier: Ctrl+F7, FM's view", Host.Log);
 
         host.Key("Ctrl+F7");
@@ -142,6 +143,7 @@ public class DossierTests
                 new[] { "ability", "potential", "age", "value", "wage", "contract" }.Select(n => Text(host, $"dossier-{n}-label")));
             Assert.Equal(new[] { "TECHNIK", "MENTAL", "PHYSIS" }, Texts(host, "calmdark-dossier__group-title").Take(3));
             Assert.Equal(new[] { "Linker Fuß", "Rechter Fuß" }, Texts(host, "calmdark-dossier__attr-name").Skip(3));
+            Assert.Equal(new[] { "Abschluss", "Chancen kreiert", "Passspiel", "Defensive", "Durchschnittlich" }, Texts(host, "calmdark-dossier__legend-text"));
         }
         finally { English(); }
     }

@@ -41,7 +41,7 @@ public class LiveTests
     /// <summary>A draw for certain: the verdict files are read on a draw, and a tab that changes draws.</summary>
     static void Redraw(Host h) { Tab(h, "pizza"); Tab(h, "list"); }
 
-    const string Listed = """{ "ours": {}, "players": { "UID": { "label": "SIGN", "profile": "Creative 10", "reason": "fits", "rank": 2 } } }""";
+    const string Listed = """{ "ours": {}, "players": { "UID": { "label": "SIGN", "profile": "Creative 10", "reason": "fits", "fee": "€19M", "rank": 2 } } }""";
 
     [Fact]
     public void TheGamesDataFillsTheRangesTheLineThePizzaTheListTheSpiderAndTheCoachReport()
@@ -117,6 +117,7 @@ public class LiveTests
         Assert.Equal("Clears every rule", Text(host, "dossier-v-why"));
         var pill = host.Find("#dossier-v-pill");
         Assert.True(pill.ClassListContains("calmdark-dossier__v-pill--sign") && Shown(host, "dossier-v-pill"));
+        Assert.True(Text(host, "dossier-v-fee") == "€19M" && Shown(host, "dossier-v-fee"));
     }
 
     [Fact]

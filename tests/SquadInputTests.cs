@@ -143,6 +143,9 @@ public class SquadInputTests
         Assert.Contains(Screens.Descendants(Row(host, "Finn Cross")), e => e is Label { text: "DL" });
         Assert.StartsWith("PICKING MR", Strip(host, "calmdark-squad__arm"));
         Assert.Equal(new[] { "Leo Young" }, Names(host, "calmdark-squad__row--fits"));
+        ((TextElement)Screens.Find(host.Find("#playertable"), "'<link=person_101>Alan Keeper</link>'")!).text = "";   // a row FM has not named yet
+        host.RunFrames(15);
+        Assert.DoesNotContain(Host.Log, l => l.Contains("squad list off"));
 
         host.Click(Row(host, "Leo Young"));
         host.RunFrames(15);
