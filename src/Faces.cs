@@ -136,6 +136,7 @@ public class FaceWork : MonoBehaviour {
 
     private void Update() {
         if (Queue.Count == 0 || _failed) {
+            Queue.Clear();   // once off, what the patches keep queuing is dropped
             // Quiet between bursts and only writes when something changed
             if (_saveAt > 0 && Time.unscaledTime > _saveAt) { _saveAt = 0; Faces.Save(); }
             return;

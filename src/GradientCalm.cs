@@ -54,8 +54,9 @@ namespace CalmDark
                     return;
 
                 // The accent is read before blending, while start still holds the club colour;
-                // near-transparent starts are ignored.
-                if (__instance.name == "Club" && start.a > 0.05f)
+                // near-transparent starts are ignored, and so is a start already calm (blended
+                // again after the map was emptied).
+                if (__instance.name == "Club" && start.a > 0.05f && start != Calm(start, keep))
                 {
                     Accent.Set(start);
                     NavOnDark(__instance);

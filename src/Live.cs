@@ -30,8 +30,9 @@ internal static class Live
         // it in after this returns, so fields may still be at their defaults.
         if (player == _for) return _cache;
         // Unbinds the previous player's callbacks before binding new ones, so late answers cannot
-        // write into a Values object that is no longer current.
+        // write into a Values object that is no longer current; his cache is forgotten with them.
         Release();
+        _for = null;
         try
         {
             var dropdown = PitchStore.Find(safe, e => e.TryCast<SIDropdown>() != null, 60)?.TryCast<SIDropdown>();

@@ -245,7 +245,7 @@ public partial class Squad : MonoBehaviour
         // 'D (L)' and 'AML' read the same as 'D' and 'AM'.
         var s = pos.TrimStart();
         var cut = s.IndexOfAny(new[] { ' ', ',', '(', '/' });
-        var p = (cut < 0 ? s : s[..cut]).ToUpperInvariant();
+        var p = (cut < 0 ? s : s[..cut]).ToUpperInvariant().TrimEnd('L', 'R', 'C');
         return p switch
         {
             "GK" => 0,

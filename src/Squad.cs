@@ -24,6 +24,7 @@ namespace CalmDark
         private static UIElements.VisualElement _grid;
         private static StreamedTable _table;
         private static UIElements.VisualElement _frame;
+        private static UIElements.EventCallback<UIElements.PointerUpEvent> _onTap;
         private static UIElements.VisualElement _bar, _list, _head, _body;
         private static UIElements.ScrollView _scroll;
         private static int _fetchReads;
@@ -149,6 +150,7 @@ namespace CalmDark
             _bar?.RemoveFromHierarchy();
             _list?.RemoveFromHierarchy();
             if (_frame != null) _frame.style.overflow = StyleKeyword.Null;
+            if (_frame != null && _onTap != null) _frame.UnregisterCallback(_onTap, UIElements.TrickleDown.TrickleDown);
             _table = null; _frame = null; _probe = null; _body = _head = _list = _bar = null;
             // Resetting the cached count and width makes the next Size call write both again.
             _sig = _watch = null; _checked = false; _lastCount = -1; _lastWidth = -1f;
@@ -387,6 +389,7 @@ namespace CalmDark
             Keep.Add(onTap);
             // Trickle down catches the tap before any child can stop it.
             _frame.RegisterCallback<UIElements.PointerUpEvent>(onTap, UIElements.TrickleDown.TrickleDown);
+            _onTap = onTap;   // unregistered in Release, so a frame taken again taps once
 
             _list.style.display = _showFM ? DisplayStyle.None : DisplayStyle.Flex;
             _bar.style.visibility = Visibility.Hidden;

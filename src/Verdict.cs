@@ -39,9 +39,9 @@ internal static class Verdict
         try
         {
             var path = FilePath;
-            // A missing file only clears Loaded; _mtime is kept, so a file restored with the same
-            // write time is not re-read.
-            if (!File.Exists(path)) { Loaded = false; return; }
+            // A missing file clears Loaded and _mtime, so a file restored with the same write time
+            // is read again.
+            if (!File.Exists(path)) { Loaded = false; _mtime = default; return; }
             var m = File.GetLastWriteTimeUtc(path);
             if (m == _mtime) return;
             // The mtime is stored before parsing, so a file that fails to parse is not re-read
@@ -91,8 +91,8 @@ internal static class Verdict
         try
         {
             var path = System.IO.Path.Combine(BepInEx.Paths.PluginPath, "FMDofProbe", "panel.json");
-            // A missing panel.json empties the squad lines on every call, but _pmtime is kept.
-            if (!System.IO.File.Exists(path)) { _squad.Clear(); return; }
+            // A missing panel.json empties the squad lines on every call and clears _pmtime.
+            if (!System.IO.File.Exists(path)) { _squad.Clear(); _pmtime = default; return; }
             var m = System.IO.File.GetLastWriteTimeUtc(path);
             if (m == _pmtime) return;
             _pmtime = m;
@@ -120,14 +120,11 @@ internal static class Verdict
                     {
                         var uid = S(pl, "uid"); var name = S(pl, "name");
                         var share = pl.TryGetProperty("share", out var sh2) && sh2.TryGetInt32(out var sh) ? sh : 0;
-                        // A row without uid or name still counts toward higher, so the next valid
-                        // row is never taken as starter and its line names the previous starter,
-                        // or "" when there was none.
-                        if (uid == null || name == null) { higher++; continue; }
+                        // A row without uid or name is skipped and does not count toward higher.
+                        if (uid == null || name == null) continue;
                         names[uid] = name;
-                        // Only a row reached while higher is still zero sets starterName; the
-                        // first valid row of a position is the starter only if no skipped row came
-                        // before it.
+                        // Only a row reached while higher is still zero sets starterName: the
+                        // first valid row of a position is the starter.
                         if (higher == 0) starterName = name;    // the first row is the starter
                         // the starter's line names the position; the others name the starter
                         var line = higher == 0
@@ -145,10 +142,9 @@ internal static class Verdict
                             foreach (var piece in nte.Split(new[] { ';', '→' }, System.StringSplitOptions.RemoveEmptyEntries))
                             {
                                 var p = piece.Trim();
-                                // Matching is an ordinal-culture prefix test on the raw name, so
-                                // "Silva" also matches a piece starting "Silvano"; the remainder
-                                // then begins with "no".
-                                if (!p.StartsWith(name)) continue;
+                                // A prefix test on the raw name, where the name must end at a
+                                // non-letter, so "Silva" does not match a piece starting "Silvano".
+                                if (!p.StartsWith(name) || (p.Length > name.Length && char.IsLetter(p[name.Length]))) continue;
                                 var subject = p.Substring(name.Length).Trim();
                                 // "<name>'s ..." becomes "His ...", "<name> is ..." drops the "is"
                                 if (subject.StartsWith("'s ")) subject = "His " + subject.Substring(3);
@@ -252,6 +248,8 @@ internal static class Verdict
         // itself.
         click.target = ask.Cast<IEventHandler>();
         ask.SendEvent(click);
+        // The pooled event is handed back once sent.
+        click.Dispose();
     }
 
     internal static string dr(JsonElement e, string k) =>

@@ -2226,14 +2226,14 @@ public class Dossier : MonoBehaviour
             var w = root.layout.width;
             if (float.IsNaN(w) || w < 10f)
                 return;
-            // Skipped while the same root keeps the same width (within 1px). A new root or a
-            // resize reapplies the class and the name size.
+            var h = root.layout.height;
+            root.EnableInClassList("calmdark-dossier--narrow", w < 1500f || (!float.IsNaN(h) && h < 800f));
+            // The name is skipped while the same root keeps the same width (within 1px). A new
+            // root or a resize sizes it again.
             if (Mathf.Abs(w - _width) < 1f && _narrowFor == root.Pointer)
                 return;
             _width = w;
             _narrowFor = root.Pointer;
-            var h = root.layout.height;
-            root.EnableInClassList("calmdark-dossier--narrow", w < 1500f || (!float.IsNaN(h) && h < 800f));
             if (d != null)
                 FitName(root, d.Name);   // also on resize: wider card, wider type (Drop V28 follow-up)
         }

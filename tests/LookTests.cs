@@ -27,6 +27,13 @@ public class LookTests
         var lines = Said.Count;
         host.Repaint();
         Assert.Equal(lines, Said.Count);
+
+        // Past 2000 gradients the map is emptied; the Club, calmed again, keeps its accent.
+        for (var i = 0; i < 2001; i++) host.Find("#MainNav").Add(new SIGradient { name = "PlayerGradient" });
+        host.Repaint();
+        host.Repaint();
+        Assert.Equal("#181818FF -> #18181880", Shown(host, "#Club"));
+        Assert.DoesNotContain(Said, l => l.StartsWith("accent: club colour #181818"));
     }
 
     [Fact]

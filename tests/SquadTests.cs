@@ -44,7 +44,8 @@ public class SquadTests
     [Fact]
     public void TheSquadTableIsDrawnAsTheCalmList()
     {
-        var h = Shown();
+        // Leo Young's 'M (R)' written 'MR' still reads as midfield.
+        var h = Shown(true, h => ((TextElement)h.Find("'M (R)'")).text = "MR");
 
         // FM's table stays, hidden but laid out; the bar and the list stand in its frame.
         var table = Table(h);
