@@ -83,7 +83,7 @@ internal static class Tr
         if (_w != null)
         {
             // The unit letter is the first letter of the translated word, lowercased. For example,
-            // 33 years and 9 months gives "33y 9m".
+            // in Deutsch (Jahr, Monat) 33 years and 9 months gives "33j 9m".
             if (_w.TryGetValue("Year", out var yk) && yk.Length > 0) ys = yk.Substring(0, 1).ToLowerInvariant();
             if (_w.TryGetValue("Month", out var mk) && mk.Length > 0) ms = mk.Substring(0, 1).ToLowerInvariant();
         }

@@ -38,10 +38,10 @@ public class Dossier : MonoBehaviour
     static Data _last;
     static int _drawnFor = -1;   // the armed frame we last reported on
 
-    // Extra passes after a click, so CSS-driven reactions land today.
+    // Extra passes after the card is armed, so CSS-driven reactions land today.
     static readonly int[] Late = { 30, 60, 120 };
 
-    // While the tab icons animate (Drop V3), keep feeding the dossier
+    // While the tab icons animate, keep feeding the dossier
     // until this frame.
     static int _burstUntil = -1;
 
@@ -262,8 +262,8 @@ public class Dossier : MonoBehaviour
                     Cost.Add("dossier redraw", cl);
                 }
             }
-            // Late catches the one-frame keyed attributes (Drop V6); the
-            // burst after a click chases tab layout changes (Drop V12).
+            // Late catches the one-frame keyed attributes; the
+            // burst after a click chases tab layout changes.
             if (_armed < 0 && Time.frameCount > _burstUntil)
                 return;
             // With no card armed but a burst still running, the age is pinned at 121. That skips
@@ -384,7 +384,7 @@ public class Dossier : MonoBehaviour
         public readonly Dictionary<string, string> GroupTitles = new();   // group -> FM's heading
 
         // What View.Fill later writes.  Pitch dots included: the selected
-        // position moves without anything else in this list changing (18th).
+        // position moves without anything else in this list changing.
         public string Signature()
         {
             var b = new StringBuilder();
@@ -405,12 +405,11 @@ public class Dossier : MonoBehaviour
                 b.Append(pr.Name).Append(pr.Stars).Append(pr.Picked ? "*" : "").Append(';');
             b.Append(View.P90Mode).Append(View.RadarIdx).Append(View.Dof)
              .Append(View.DirAsk != null).Append(Verdict.Loaded);  // chip pill
-            if (Live != null)   // per-90, on whichever binding sets it (Drop V8)
+            if (Live != null)   // per-90, on whichever binding sets it
             {
                 b.Append(Live.Personality).Append(Live.Height)
-                 .Append(string.Join(",", Live.Traits));   // Read rules (Drop V16)
-                // PA is as reliable as CA now the spool is read (Drop
-                // V15; was left out, see V8/Drop 18).
+                 .Append(string.Join(",", Live.Traits));   // Read rules
+                // PA is as reliable as CA now the spool is read.
                 b.Append(Live.RadarAnswered).Append(Live.Radars.Count)
                  .Append(Live.Scouted).Append(Live.Competition);
                 b.Append(Live.CaAnswered).Append(Live.PaAnswered)
@@ -583,7 +582,7 @@ public class Dossier : MonoBehaviour
                         d.FlagsBox = e;
                         break;
                     // cell-standard-regular on its own matches the labels too;
-                    // only the numbered cells are the facts (Drop V3).
+                    // only the numbered cells are the facts.
                     case "data_display-cell-standard-regular-1":
                         d.Positions ??= FirstText(e); break;
                     case "data_display-cell-standard-regular-2":
@@ -634,7 +633,7 @@ public class Dossier : MonoBehaviour
                         {
                             d.Expiry = t;
                             // FM keeps the pay above the date: "£98,020 p/w
-                            // // 08/02/2026" (Drop V8 item 6).
+                            // // 08/02/2026".
                             var hp = e.hierarchy.parent;
                             // The wage is taken from the sibling directly above the expiry date,
                             // and only if it holds a digit.
@@ -653,7 +652,7 @@ public class Dossier : MonoBehaviour
             else if (c.Tile == "PlayerAttributesBlock")
             {
                 // Pitch scan first: dots are not sitext, and a row or a tab
-                // is not in here (Drop V5).
+                // is not in here.
                 if (n == "position-selector-pitch")
                 {
                     Pitch(e, d);
@@ -663,7 +662,7 @@ public class Dossier : MonoBehaviour
                 const int FETCH = 8;   // overflow-clip field / values row
                 if (n.EndsWith("attributes_row"))
                 {
-                    // Name, bar and keyed path in one read (Drop V19: two
+                    // Name, bar and keyed path in one read (two
                     // passes capped the reach and left keys blank).
                     Row r = new(){ Group = c.Group ?? "" };
                     r.Y = e.worldBound.y;
@@ -817,7 +816,7 @@ public class Dossier : MonoBehaviour
                 // Blanks all-caps texts of four or more letters, so a code cannot fill Form,
                 // Fitness or the other strip values.
                 if (t.Length > 3 && t == t.ToUpperInvariant()
-                    && Regex.IsMatch(t, "[A-Z]{4}"))   // all caps and four letters: a club code (Drop V18/V19)
+                    && Regex.IsMatch(t, "[A-Z]{4}"))   // all caps and four letters: a club code
                 { t = ""; }
                 switch (c.Tile)
                 {
@@ -827,7 +826,7 @@ public class Dossier : MonoBehaviour
                         break;
                     case "PlayerTrainingOverview":
                         // Detailed overview is the planned one; the last write
-                        // used to win with a half-built card (Drop V11).
+                        // used to win with a half-built card.
                         if (Rating.IsMatch(t) && d.Training == null)
                             d.Training = t;
                         break;
@@ -845,8 +844,8 @@ public class Dossier : MonoBehaviour
                         if ((n == "StartingAndSubAppearances" || n == "OnlyStartingAppearances")
                             && AppsRx.Match(t) is { Success: true } am)
                         {
-                            // Starter text can resolve while subs still read 0 (Drop
-                            // 88); never downgrade a fuller read, same rule as Scout.
+                            // Starter text can resolve while subs still read 0;
+                            // never downgrade a fuller read, same rule as Scout.
                             var starts = int.Parse(am.Groups[1].Value);
                             var subs = am.Groups[2].Success ? int.Parse(am.Groups[2].Value) : 0;
                             // A read replaces the stored apps only when starts plus subs is
@@ -921,11 +920,11 @@ public class Dossier : MonoBehaviour
                     k++;
             // Only logged when the summary changes, so an unchanged pitch logs nothing frame after
             // frame.
-            var pos = $"pitch {r.width:0}x{r.height:0}, {n} children, {k} typed markers";
-            if (Plugin.Debug && pos != _pitchLog)
+            var summary = $"pitch {r.width:0}x{r.height:0}, {n} children, {k} typed markers";
+            if (Plugin.Debug && summary != _pitchLog)
             {
-                _pitchLog = pos;
-                Plugin.L.LogInfo($"dossier: {pos}");
+                _pitchLog = summary;
+                Plugin.L.LogInfo($"dossier: {summary}");
             }
             // An unlaid-out pitch yields no dots at all, rather than dots at NaN positions.
             if (float.IsNaN(r.width) || r.width < 10f)
@@ -947,18 +946,18 @@ public class Dossier : MonoBehaviour
                 if (float.IsNaN(cr.width) || cr.width < 1f)
                     continue;   // not laid out
                 // Fill and selection sit under extra -container/-background
-                // children wherever FM built them that deep (Drop V6).
+                // children wherever FM built them that deep.
                 var circle = PitchStore.Find(ch, x => x.ClassListContains("position-attribute-indicator"), SHALLOW + 10);
                 // A marker whose name is not in Grid is dropped, but it has still used up an
                 // index.
-                if (!Grid.TryGetValue(ch.name ?? "", out var pos2))
+                if (!Grid.TryGetValue(ch.name ?? "", out var pos))
                     continue;
                 d.Dots.Add(new Dot
                 {
                     Name = ch.name,
                     Index = idx,
-                    X = pos2.X,   // fraction across the row, as FM's pitch
-                    Y = pos2.Y,   // fraction down the pitch, as FM's pitch
+                    X = pos.X,   // fraction across the row, as FM's pitch
+                    Y = pos.Y,   // fraction down the pitch, as FM's pitch
                     Colour = circle == null ? Color.clear : circle.resolvedStyle.backgroundColor,
                     Selected = PitchStore.Find(ch, x => x.ClassListContains("position--filled--selected"), SHALLOW + 4) != null,
                 });
@@ -1078,7 +1077,7 @@ public class Dossier : MonoBehaviour
         public static string Dof;
 
         // Section signatures: each part of the card rebuilds only when its
-        // own inputs change (17th).
+        // own inputs change.
         static string _sigAttrs, _sigRoles, _sigPerf, _chipsFor;
         public static int P90Mode, RadarIdx;
         static string _radarFor;
@@ -1090,7 +1089,7 @@ public class Dossier : MonoBehaviour
 
         // Every Label Fill writes, with whatever fallback English it would
         // have shown: retexted by the lookup in one place, one moment
-        // (Drop 44: taking translation off the draw path).  Fallback kept
+        // (taking translation off the draw path).  Fallback kept
         // too: a German name arrives FM-translated already.
         static readonly List<(Label, string, string)> _tr = new();
 
@@ -1172,8 +1171,7 @@ public class Dossier : MonoBehaviour
         }
 
         // --------------------------------------- give FM's tabs back
-        // Two-way move, undoable on each: the dossier must not own FM's
-        // nodes longer than one pass (Drop V14).
+        // Two-way move, undoable on each.
         public static void GiveBack()
         {
             // Last taken, first back: each index was read after the ones before it had left.
@@ -1205,7 +1203,7 @@ public class Dossier : MonoBehaviour
             if (box == null)
                 return;
             // Drop anything an old card left here before the rolls move in
-            // (Drop V7: both cards' tabs were in the hero at once).
+            // (both cards' tabs were in the hero at once).
             if (d.ActionsBox != null)
                 for (int i = box.hierarchy.childCount - 1; i >= 0; i--)
                 {
@@ -1338,7 +1336,7 @@ public class Dossier : MonoBehaviour
                 LT(s, "calmdark-dossier__label", label, Title(label)).name = "dossier-" + key + "-label";
                 if (key is "ability" or "potential")
                 // FMStarRatingContainer grows to its own size, so the stars live
-                // in a box sized the way FM's own cell is (Drop 32).
+                // in a box sized the way FM's own cell is.
                 Box(s, "calmdark-dossier__stars fm-star-rating-container", "dossier-" + key);
                 else
                 L(s, "calmdark-dossier__stat-value", display: true).name = "dossier-" + key;
@@ -1351,13 +1349,13 @@ public class Dossier : MonoBehaviour
             var panel = Box(body, "calmdark-dossier__panel calmdark-dossier__roles");
             var head = Box(panel, "calmdark-dossier__panel-head");
             LT(head, "calmdark-dossier__label", "ROLE FIT", "Roles");
-            // FM's own tab subtexts (Drop V14): clicks simulate the real
+            // FM's own tab subtexts: clicks simulate the real
             // SIButtons, so his pitch highlight and the switch stay FM's.
             var tabs = Box(head, "calmdark-dossier__tabs");
-            foreach (var (id, withSurface, oop) in new[] { ("dossier-tab-ip", "In possession", false),
+            foreach (var (id, label, oop) in new[] { ("dossier-tab-ip", "In possession", false),
                                                            ("dossier-tab-oop", "Out of possession", true) })
             {
-                var t = LT(tabs, "calmdark-dossier__tab", withSurface, oop ? "Out of Possession" : "In Possession");
+                var t = LT(tabs, "calmdark-dossier__tab", label, oop ? "Out of Possession" : "In Possession");
                     t.name = id;
                 Click(t, () => Tab(oop));
             }
@@ -1389,10 +1387,10 @@ public class Dossier : MonoBehaviour
             var p90head = Box(p90, "calmdark-dossier__panel-head");
                 L(p90head, "calmdark-dossier__label", "PERFORMANCE").name = "dossier-p90-title";
                 var ptabs = Box(p90head, "calmdark-dossier__tabs", "dossier-p90-tabs");
-                foreach (var (id, withSurface, mode) in new[] { ("dossier-tab-pizza", "Pizza", 0), ("dossier-tab-list", "List", 1),
+                foreach (var (id, label, mode) in new[] { ("dossier-tab-pizza", "Pizza", 0), ("dossier-tab-list", "List", 1),
                                                                 ("dossier-tab-attr", "Attributes", 2), ("dossier-tab-report", "Report", 3) })
                 {
-                    var t = LT(ptabs, "calmdark-dossier__tab", withSurface, mode >= 2 ? withSurface : null);
+                    var t = LT(ptabs, "calmdark-dossier__tab", label, mode >= 2 ? label : null);
                     t.name = id;
                     Click(t, () => P90Mode = mode);
                 }
@@ -1408,7 +1406,7 @@ public class Dossier : MonoBehaviour
                 Keep.Add(g);
                 Keep.Add(gi);
                 pizza.generateVisualContent = gi;
-                // Attributes mode's spider (Drop 47).
+                // Attributes mode's spider.
                 var spider = Box(p90, "calmdark-dossier__pizza calmdark-dossier__spider");
                 spider.name = "dossier-spider";
                 Action<MeshGenerationContext> gs = DrawSpider;
@@ -1416,10 +1414,10 @@ public class Dossier : MonoBehaviour
                 Keep.Add(gs);
                 Keep.Add(gsi);
                 spider.generateVisualContent = gsi;
-                // Report view (Drop 17): the saved scout report, verbatim.
+                // Report view: the saved scout report, verbatim.
                 // A ScrollView (FM's own scroller), not a plain Box: a long
                 // scouting note otherwise runs past the panel's bottom and
-                // the answer box that sits below it (Drop 18).
+                // the answer box that sits below it.
                 var report = new ScrollView(ScrollViewMode.Vertical) { name = "dossier-report" };
                 report.AddToClassList("calmdark-dossier__report");
                     Squad.SlimScroller(report, false);
@@ -1427,13 +1425,13 @@ public class Dossier : MonoBehaviour
 
                 var legend = Box(p90, "calmdark-dossier__legend");
                 legend.name = "dossier-legend";
-                foreach (var (swatch, withSurface) in new[] { ("--t0", "scoring"), ("--t1", "creating"),
+                foreach (var (swatch, label) in new[] { ("--t0", "scoring"), ("--t1", "creating"),
                                                               ("--t2", "passing"), ("--t3", "defending"),
                                                               ("--avg", "average") })
                 {
                     var item = Box(legend, "calmdark-dossier__legend-item");
                     Box(item, "calmdark-dossier__swatch " + ("calmdark-dossier__swatch" + swatch));
-                    LT(item, "calmdark-dossier__legend-text", withSurface, Title(withSurface));
+                    LT(item, "calmdark-dossier__legend-text", label, Title(label));
                 }
                 var more = Box(p90, "calmdark-dossier__p90-more");
                 more.name = "dossier-p90-more";
@@ -1455,7 +1453,7 @@ public class Dossier : MonoBehaviour
 
             // FontDefinition is assigned on the element itself (UILabel.cs):
             // the class-list inheritance never carried it, so the numbers
-            // fell back to the body font (Drop V11).
+            // fell back to the body font.
             Fonts.Apply(root);
             return root;
         }
@@ -1484,7 +1482,7 @@ public class Dossier : MonoBehaviour
             if (photo != null && d.PlayerKey != null)
             {
                 // Only on a new card, not every frame: resetting the frame
-                // index mid-animation stops it at frame 0 (Drop V4).
+                // index mid-animation stops it at frame 0.
                 if (_photoKey != d.PlayerKey || photo.m_imageAddressableID != d.PlayerKey)
                 {
                     Faces.Ours = true;   // our own swap, not FM's bug
@@ -1501,7 +1499,7 @@ public class Dossier : MonoBehaviour
             _clubBtn = d.ClubBtn;
             _nationBtn = d.NationBtn;
             // Sprite atlas ids, not the club's own URLs: decoding those
-            // straight from them renders black (Drop V23).
+            // straight from them renders black.
             Img(root, "dossier-crest", d.ClubKey);
             Img(root, "dossier-flag", d.FlagKey);
             Set(root, "dossier-club", d.Club, "");
@@ -1509,7 +1507,7 @@ public class Dossier : MonoBehaviour
             // Char bio: the spool's labels, English by value.
             var spool = d.Live;
             bool scouted = d.Ability.Count > 0
-                || (spool != null && spool.ScoutedAnswered && spool.Scouted);   // only our scout shows it (Drop 35)
+                || (spool != null && spool.ScoutedAnswered && spool.Scouted);   // only our scout shows it
             if (spool != null)
             {
                 // Personality and traits come from the spool only when scouted. Height is taken
@@ -1523,14 +1521,13 @@ public class Dossier : MonoBehaviour
                     facts.Add(f);
             Set(root, "dossier-line", string.Join("  ·  ", facts), "–");
             FillVerdict(root, d);
-            // Unscouted states it plainly and what the player may see (Drop 18);
+            // Unscouted states it plainly and what the player may see;
             // scouted, the full star bands and scout report replace it.
-            // CA / PA from the spool (Drop V8, V15).
+            // CA / PA from the spool.
             bool scouted_bands = d.Ability.Count > 0;
-            var spool2 = d.Live;
-            bool _read = !scouted_bands && spool2 != null && spool2.Read;
-            Set(root, "dossier-ability-label", (scouted_bands || _read) ? Tr.T("ABILITY", "Ability") : Tr.T("BEST-ROLE ABILITY", "Best Role"), "–");
-            Set(root, "dossier-potential-label", (scouted_bands || _read) ? Tr.T("POTENTIAL", "Potential") : Tr.T("SCOUT REPORT", "Scout Report"), "–");
+            bool spoolRead = !scouted_bands && spool != null && spool.Read;
+            Set(root, "dossier-ability-label", (scouted_bands || spoolRead) ? Tr.T("ABILITY", "Ability") : Tr.T("BEST-ROLE ABILITY", "Best Role"), "–");
+            Set(root, "dossier-potential-label", (scouted_bands || spoolRead) ? Tr.T("POTENTIAL", "Potential") : Tr.T("SCOUT REPORT", "Scout Report"), "–");
             var abilityVal = Q<VisualElement>(root, "dossier-ability");
             var potVal = Q<VisualElement>(root, "dossier-potential");
             foreach (var valBox in new[] { abilityVal, potVal })
@@ -1551,40 +1548,40 @@ public class Dossier : MonoBehaviour
                 StarsInto(abilityVal, d.Ability);
                 StarsInto(potVal, d.Potential);
             }
-            else if (_read)
+            else if (spoolRead)
             {
-                // The spool's very own reports (Drop V15, pass-2): the
+                // The spool's very own reports: the
                 // same ShowCurrentAbilityInfo / ShowPotentialAbility the
                 // in-world tooltip reads, ranges and grade words as FM
                 // phrases them.
-                if (spool2.CaAnswered)
-                    RangeStars(abilityVal, spool2.CaMin, spool2.CaMax);
+                if (spool.CaAnswered)
+                    RangeStars(abilityVal, spool.CaMin, spool.CaMax);
                 else
                     StarsInto(abilityVal, new List<string>());   // not answered: a dash
-                if (spool2.PaAnswered)
-                    RangeStars(potVal, spool2.PaMin, spool2.PaMax);
+                if (spool.PaAnswered)
+                    RangeStars(potVal, spool.PaMin, spool.PaMax);
                 else
                     StarsInto(potVal, new List<string>());       // not answered: a dash
-                var grr = d.Grade != null
+                var gradeLine = d.Grade != null
                     ? (d.ScoutLine != null ? d.Grade + "  " + d.ScoutLine : d.Grade)
                     : d.ScoutLine;
-                if (potVal != null && !string.IsNullOrEmpty(grr))
-                    ((VisualElement)L(potVal.hierarchy.parent,
-                        "calmdark-dossier__stat-note", grr)).name = "dossier-note";
+                if (potVal != null && !string.IsNullOrEmpty(gradeLine))
+                    L(potVal.hierarchy.parent,
+                        "calmdark-dossier__stat-note", gradeLine).name = "dossier-note";
             }
             else   // no scout, no read answered: indicative, not measured
             {
                 StarsInto(abilityVal, d.BestRoleStars);
                 if (abilityVal != null && d.BestRole != null)
-                        ((VisualElement)L(abilityVal.hierarchy.parent,
-                            "calmdark-dossier__stat-note", d.BestRole)).name = "dossier-note";
+                        L(abilityVal.hierarchy.parent,
+                            "calmdark-dossier__stat-note", d.BestRole).name = "dossier-note";
                 if (potVal != null)
                 {
                     potVal.Clear();
                     L(potVal, "calmdark-dossier__stat-value calmdark-dossier__grade", d.Grade ?? "–", display: true);
                     if (!string.IsNullOrEmpty(d.ScoutLine))
-                            ((VisualElement)L(potVal.hierarchy.parent,
-                                "calmdark-dossier__stat-note", d.ScoutLine)).name = "dossier-note";
+                            L(potVal.hierarchy.parent,
+                                "calmdark-dossier__stat-note", d.ScoutLine).name = "dossier-note";
                 }
             }
             // "32" of "32 years (Sep 25, 1993)".
@@ -1602,8 +1599,8 @@ public class Dossier : MonoBehaviour
                 if (lv != null)
                     lv.EnableInClassList("calmdark-dossier__stat-value--long", lv.text.Length > 9);
             }
-            // "30/07/2031" is not what a player parses as a length (Drop V12:
-            // "+ 1y 318d left"); FM's own abbreviated forms for the rest.
+            // "30/07/2031" is not what a player parses as a length
+            // ("+ 1y 318d left"); FM's own abbreviated forms for the rest.
             var left = TimeLeft(d.Expiry, root);
             Set(root, "dossier-contract", left ?? d.Expiry);
             var cl = Q<Label>(root, "dossier-contract");
@@ -1614,8 +1611,8 @@ public class Dossier : MonoBehaviour
                     if (st.hierarchy.ElementAt(i).name == "dossier-contract-note")
                         st.hierarchy.RemoveAt(i);
                 if (left != null && d.Expiry != null)
-                    ((VisualElement)L(st, "calmdark-dossier__stat-note",
-                        (Tr.English ? "to " : Tr.T("Expires") + " ") + d.Expiry)).name = "dossier-contract-note";
+                    L(st, "calmdark-dossier__stat-note",
+                        (Tr.English ? "to " : Tr.T("Expires") + " ") + d.Expiry).name = "dossier-contract-note";
             }
 
             // ---- attributes, section by section (FM's own names) ----
@@ -1625,7 +1622,7 @@ public class Dossier : MonoBehaviour
             asig.Append(string.Join(",", d.Traits)).Append(string.Join(",", d.Feet))
                 .Append(d.LeftFoot).Append(d.RightFoot).Append(d.SelectedRole);
             // Only when something changed: a blind Clear+rebuild here flooded
-            // the layout every frame (Drop V4).
+            // the layout every frame.
             if (Changed(ref _sigAttrs, asig.ToString()))
             {
             var cols = Q<VisualElement>(root, "dossier-cols");
@@ -1682,7 +1679,7 @@ public class Dossier : MonoBehaviour
                     foreach (var t in d.Traits)
                         L(tb, "calmdark-dossier__trait", t);
                 }
-                // Footedness reads as a quality, not a percentage (Drop V5).
+                // Footedness reads as a quality, not a percentage.
                 if (d.Feet.Count >= 4)
                 {
                     var fg = Box(c2, "calmdark-dossier__group");
@@ -1696,7 +1693,7 @@ public class Dossier : MonoBehaviour
                     }
                 }
             }
-            }   // _sigAttrs gate: attributes rebuild only on change (17th)
+            }   // _sigAttrs gate: attributes rebuild only on change
 
             var notes = new List<string>();
             if (d.Rows.Exists(r => r.Key))
@@ -1707,14 +1704,14 @@ public class Dossier : MonoBehaviour
             // ---------------------------------------------- the real pitch
             // FM's own DrawType (AttributesBlock.cs:1042): one marker per
             // position, coloured by his fit for it, at FM's grid.
-            var pig = new StringBuilder();
+            var rsig = new StringBuilder();
             foreach (var b in d.Dots)
-                pig.Append(b.Name).Append(ColorUtility.ToHtmlStringRGBA(b.Colour))
+                rsig.Append(b.Name).Append(ColorUtility.ToHtmlStringRGBA(b.Colour))
                    .Append(b.Selected ? "*" : "").Append(';');
             foreach (var r in d.Roles)
-                pig.Append(r.Name).Append(r.Stars).Append(r.Picked ? "*" : "").Append(';');
-            pig.Append(Oop).Append(d.SelectedRole);
-            if (Changed(ref _sigRoles, pig.ToString()))
+                rsig.Append(r.Name).Append(r.Stars).Append(r.Picked ? "*" : "").Append(';');
+            rsig.Append(Oop).Append(d.SelectedRole);
+            if (Changed(ref _sigRoles, rsig.ToString()))
             {
             _pitch = d.Pitch;
             _ip = d.Ip;
@@ -1722,7 +1719,7 @@ public class Dossier : MonoBehaviour
             Q<Label>(root, "dossier-tab-ip")?.EnableInClassList("calmdark-dossier__tab--on", !Oop);
             Q<Label>(root, "dossier-tab-oop")?.EnableInClassList("calmdark-dossier__tab--on", Oop);
             // Each position is a dot at FM's own grid, in the colour of the
-            // player's fit for it (Drop 43).
+            // player's fit for it.
             var pitch = Q<VisualElement>(root, "dossier-pitch");
             if (pitch != null)
             {
@@ -1733,10 +1730,10 @@ public class Dossier : MonoBehaviour
                 {
                     // Only a clearly coloured dot counts as a fit; it keeps
                     // its colour and label, the rest stay plain.
-                    Color.RGBToHSV(b.Colour, out var _h, out var sat, out var val);
+                    Color.RGBToHSV(b.Colour, out _, out var sat, out var val);
                     // Only a mostly opaque, saturated and bright colour counts as a fit. Clear and
                     // grey dots stay plain.
-                    var fit = b.Colour.a > 0.5f && sat > 0.35f && val > 0.30f;  // participating in the line (Drop 53)
+                    var fit = b.Colour.a > 0.5f && sat > 0.35f && val > 0.30f;  // participating in the line
                     var dot = Box(pitch, "calmdark-dossier__dot"
                         + (fit ? " calmdark-dossier__dot--fit" : "")
                         + (b.Selected ? " calmdark-dossier__dot--on" : ""));
@@ -1745,8 +1742,8 @@ public class Dossier : MonoBehaviour
                     if (fit)
                         dot.style.backgroundColor = b.Colour;
                     if (fit || b.Selected)
-                        // FM's own code set (Drop 37): DM, not DMC.
-                        L(dot, "calmdark-dossier__dot-label", Short(b.Name)); // unfit slots stay unlabeled (Drop 53)
+                        // FM's own code set: DM, not DMC.
+                        L(dot, "calmdark-dossier__dot-label", Short(b.Name)); // unfit slots stay unlabeled
                     // Copied into a local, so each dot's click captures its own index.
                     int i = b.Index;
                     Click(dot, () =>
@@ -1788,7 +1785,7 @@ public class Dossier : MonoBehaviour
                     });
                 }
             }
-            }   // _sigRoles gate (17th)
+            }   // _sigRoles gate
 
             var psig = new StringBuilder();
             psig.Append(P90Mode).Append(RadarIdx).Append(d.PlayerKey);
@@ -1819,7 +1816,7 @@ public class Dossier : MonoBehaviour
             var perf = d.Live;
             var radars = perf?.Radars ?? new List<Live.Radar>();
             bool haveRadar = perf != null && radars.Count > 0
-                && (!perf.ScoutedAnswered || perf.Scouted);   // scouted state read ANSWERED or not (Drop V17)
+                && (!perf.ScoutedAnswered || perf.Scouted);   // scouted state read ANSWERED or not
             // A new player resets the radar to the first one. An index out of range after a refill
             // also falls back to 0.
             if (_radarFor != d.PlayerKey)
@@ -1829,16 +1826,16 @@ public class Dossier : MonoBehaviour
             }
             if (RadarIdx >= radars.Count)
                 RadarIdx = 0;
-            var sp = SpiderPoints(d, out bool spWanted);  // Drop 47 / V9
+            var sp = SpiderPoints(d, out bool spWanted);
             var co = d.Live?.Coach;
             bool haveReport = co != null && co.Answered;
-            bool live = (P90Mode == 3 && haveReport);
+            bool reportMode = (P90Mode == 3 && haveReport);
             bool attrMode = (P90Mode == 2 && spWanted);
             bool radarMode = haveRadar && P90Mode == 0;
             // The list is the fallback whenever the chosen mode has no data.
-            bool barMode = !attrMode && !radarMode && !live;
+            bool barMode = !attrMode && !radarMode && !reportMode;
             var card = radarMode ? radars[RadarIdx] : null;
-            Set(root, "dossier-p90-title", live ? ReportTitle()
+            Set(root, "dossier-p90-title", reportMode ? ReportTitle()
                 : attrMode ? Tr.T("ATTRIBUTES", "Attributes")
                 : radarMode ? Tr.T("PERFORMANCE", "Performance") : Tr.T("PER 90", "Per 90"), "–");
             var ptabs = Q<VisualElement>(root, "dossier-p90-tabs");
@@ -1847,7 +1844,7 @@ public class Dossier : MonoBehaviour
             var treport = Q<Label>(root, "dossier-tab-report");
             if (treport != null)
                 treport.style.display = haveReport ? DisplayStyle.Flex : DisplayStyle.None;
-            treport?.EnableInClassList("calmdark-dossier__tab--on", live);
+            treport?.EnableInClassList("calmdark-dossier__tab--on", reportMode);
             var tpizza = Q<Label>(root, "dossier-tab-pizza");
             if (tpizza != null)
                 tpizza.style.display = haveRadar ? DisplayStyle.Flex : DisplayStyle.None;
@@ -1859,9 +1856,9 @@ public class Dossier : MonoBehaviour
             tattr?.EnableInClassList("calmdark-dossier__tab--on", attrMode);
             // The line under the title: who wrote the report, what the
             // radar compares against, or where the per-90 figures come from.
-            string sub = live
+            string sub = reportMode
                 ? (co.Scouted ? string.Join(" · ", new[] { co.Author, co.Job, co.Date }
-                      .Where(x => !string.IsNullOrEmpty(x))) : "")   // gates are isScouted's answer alone (Drop V10)
+                      .Where(x => !string.IsNullOrEmpty(x))) : "")   // gates are isScouted's answer alone
                 : attrMode
                 ? (sp == null ? Tr.T("Scouting Required") : "")
                 : radarMode
@@ -1938,9 +1935,9 @@ public class Dossier : MonoBehaviour
             var rpbox = Q<ScrollView>(root, "dossier-report");
             if (rpbox != null)
             {
-                rpbox.style.display = live ? DisplayStyle.Flex : DisplayStyle.None;
+                rpbox.style.display = reportMode ? DisplayStyle.Flex : DisplayStyle.None;
                 rpbox.Clear();   // always: stale items would otherwise ghost across
-                if (live) DrawReport(rpbox, co);
+                if (reportMode) DrawReport(rpbox, co);
             }
             var lgbox = Q<VisualElement>(root, "dossier-legend");
             if (lgbox != null) lgbox.style.display = radarMode ? DisplayStyle.Flex : DisplayStyle.None;
@@ -2002,7 +1999,7 @@ public class Dossier : MonoBehaviour
                     }
             }
             }
-            }   // end _sigPerf gate (17th)
+            }   // end _sigPerf gate
 
             // ----------------------------------------------- attribute chips
             if (_sigAttrs != _chipsFor)
@@ -2026,14 +2023,14 @@ public class Dossier : MonoBehaviour
                         L(chips, "calmdark-dossier__chip", sorted[i].Name + " " + sorted[i].Value);
                 }
             }
-            }   // _chipsFor gate: recompute on attribute change only (17th)
+            }   // _chipsFor gate: recompute on attribute change only
 
             // --------------------------------------- form, season, condition
             Set(root, "dossier-form", d.Form);
             // Apps (subs), as FM counts them.
-            var _bg = Tr.English ? "apps" : Tr.T("Apps");
+            var appsWord = Tr.English ? "apps" : Tr.T("Apps");
             Set(root, "dossier-season", d.Apps < 0 ? null
-                : (d.Subs > 0 ? $"{d.Apps} ({d.Subs}) {_bg}" : $"{d.Apps} {_bg}"));
+                : (d.Subs > 0 ? $"{d.Apps} ({d.Subs}) {appsWord}" : $"{d.Apps} {appsWord}"));
             foreach (var (id, label, key, english) in new[] { ("form", "FORM", "PlayerForm", "Form"),
                                                                ("season", "SEASON", null, "Season"),
                                                                ("fitness", "FITNESS", "FItness", "Fitness"),
@@ -2058,7 +2055,7 @@ public class Dossier : MonoBehaviour
                 Fonts.Apply(root);
         }
 
-        // ---------------------------------------------------- V6 verdict chip
+        // ---------------------------------------------------- verdict chip
         // The director's line on this player: his rank and reason on the
         // shortlists, or, for a player already in the squad, the squad
         // note; nothing loaded, nothing shown.
@@ -2117,11 +2114,11 @@ public class Dossier : MonoBehaviour
             }
         }
 
-        // ------------------------------------------------- V3a: today's date
+        // ------------------------------------------------- today's date
         // The view panel's own clock label (SIText/InGameClock), found once
         // in the app's visual tree and cached: matching the date string on
         // every frame was one whole-tree walk, the GC spike behind the
-        // hitches (Drop 40).
+        // hitches.
         static SIText _dateText;
 
         internal static System.DateTime? GameDate(VisualElement anyAttached)
@@ -2180,7 +2177,7 @@ public class Dossier : MonoBehaviour
                     - (exp.Value.Day < now.Value.Day ? 1 : 0);
             if (m < 0)
                 return Tr.T("Expired");
-            // Under a whole month left shows as "< 1 month". A negative count shows as expired.
+            // Under a whole month left shows as "< 1m". A negative count shows as expired.
             return m < 1 ? "< " + Tr.Ym(0, 1) : Tr.Ym(m / 12, m % 12);
         }
 
@@ -2199,7 +2196,7 @@ public class Dossier : MonoBehaviour
         // The dossier's own handles on the Player profile's links.
         static SIButton _clubBtn, _nationBtn;
 
-        // Parent-shift guard (Drop V28): the cache here compares the
+        // Parent-shift guard: the cache here compares the
         // card's current width and identity.
         static nint _narrowFor = IntPtr.Zero;
 
@@ -2218,11 +2215,11 @@ public class Dossier : MonoBehaviour
         }
 
         // Runs every frame while the dossier shows: FM resets the class list
-        // on its own layout pass, undoing an edge-triggered switch (Drop V7).
+        // on its own layout pass, undoing an edge-triggered switch.
         public static void Narrow(VisualElement root, Data d)
         {
             // Narrow below 1500 wide or 800 high; the width cut had to sit
-            // high enough for the carrier's scrollbar (Drop 35).
+            // high enough for the carrier's scrollbar.
             var w = root.layout.width;
             if (float.IsNaN(w) || w < 10f)
                 return;
@@ -2235,10 +2232,10 @@ public class Dossier : MonoBehaviour
             _width = w;
             _narrowFor = root.Pointer;
             if (d != null)
-                FitName(root, d.Name);   // also on resize: wider card, wider type (Drop V28 follow-up)
+                FitName(root, d.Name);   // also on resize: wider card, wider type
         }
 
-        // A name sized to the hero's own width, 26 to 50px (Drop 33).
+        // A name sized to the hero's own width, 26 to 50px.
         static void FitName(VisualElement root, string name)
         {
             var l = Q<Label>(root, "dossier-name");
@@ -2253,7 +2250,7 @@ public class Dossier : MonoBehaviour
             // rounds to 37px. A 12-letter name hits the 50px cap.
             var size = Mathf.Clamp(heroW / (name.Length * 0.52f), 26f, 50f);
             l.style.fontSize = Mathf.Round(size);   // struct property: the class rule
-                                                    // cannot carry it (Drop V11)
+                                                    // cannot carry it
         }
 
         static string Cap(string t)
@@ -2360,7 +2357,7 @@ public class Dossier : MonoBehaviour
                 return;
             }
             if (!string.IsNullOrEmpty(co.Grade))
-                // The grade as the scouts sent it, display face (Drop 56).
+                // The grade as the scouts sent it, display face.
                 L(box, "calmdark-dossier__report-grade", co.Grade, display: true);
             var facts = Box(box, "calmdark-dossier__report-facts");
             void Fact(string label, string value)
@@ -2395,7 +2392,7 @@ public class Dossier : MonoBehaviour
                         L(row, "calmdark-dossier__report-long", it.Long);
                 }
             }
-            // Training next to Weaknesses (Drop 52).
+            // Training next to Weaknesses.
             var train = co.Cons.FindAll(IsTrainingAdvice);
             train.AddRange(co.Pros.FindAll(IsTrainingAdvice));
             Group(Tr.T("STRENGTHS", "Strengths"), "pro", strengths);
@@ -2406,7 +2403,7 @@ public class Dossier : MonoBehaviour
         // Report items FM files as training advice.
         internal static bool IsTrainingAdvice(Live.Item it) => it.Id == 33 || it.Id == 95;
 
-        // ---------------------------------------------------- V5 spider data
+        // ---------------------------------------------------- spider data
         // AttributePentagon's own points, with the selected position's
         // weights.  Null unless the data is genuinely there: scouting-required
         // zeroes need the all-zero gate.
@@ -2420,7 +2417,7 @@ public class Dossier : MonoBehaviour
         static List<(string label, float value)> SpiderPoints(Data d, out bool wanted)
         {
             var spool = d.Live?.Spider;
-            wanted = spool != null && spool.Count > 0;   // no pentagon, no tab (Drop V9)
+            wanted = spool != null && spool.Count > 0;   // no pentagon, no tab
             if (!wanted)
                 return null;
             // The spider draws only when every row is a single figure above zero. Any range, or
@@ -2442,7 +2439,7 @@ public class Dossier : MonoBehaviour
             try
             {
             // Why the quiet guard matters: an exception in generateVisualContent
-            // is what got the whole skin removed once already (Drop V6).
+            // is what got the whole skin removed once already.
             var pts = _sp;
             if (pts == null || pts.Count < 3)
                 return;
@@ -2647,7 +2644,7 @@ public class Dossier : MonoBehaviour
         }
 
         // Player District's own scout badge: the position short codes only.
-        static string Short(string n) => n == "DMC" ? "DM" : n;   // FM's own code (Drop 37)
+        static string Short(string n) => n == "DMC" ? "DM" : n;   // FM's own code
 
         // OverviewFootedness's comparison: the stronger foot is named.
         static string Foot(string left, string right)
@@ -2715,7 +2712,7 @@ public class Dossier : MonoBehaviour
                 star.AddToClassList(state);
                 star.AddToClassList(i == 5 ? "fm-star-rating-star-no-margin" : "fm-star-rating-star");
                 if (shade)
-                    star.style.opacity = 0.4f;   // the uncertain part of the band (20th)
+                    star.style.opacity = 0.4f;   // the uncertain part of the band
                 star.pickingMode = PickingMode.Ignore;
                 box.Add(star);
             }
