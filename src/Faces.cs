@@ -7,7 +7,7 @@ using SI.Bindable;
 using FM.UI;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using S = System.Func<UnityEngine.UIElements.VisualElement, bool>;
+using Pred = System.Func<UnityEngine.UIElements.VisualElement, bool>;
 
 namespace CalmDark;
 
@@ -87,7 +87,7 @@ internal static class Faces {
     /// Checks at most max ancestors, starting with the parent, and gives null when none match or el
     /// is null.
     /// </summary>
-    public static VE? Up(VE? el, S match, int max) {
+    public static VE? Up(VE? el, Pred match, int max) {
         var p = el?.hierarchy.parent;
         while (p != null && max-- > 0) { if (match(p)) return p; p = p.hierarchy.parent; }
         return null;

@@ -41,7 +41,7 @@ namespace CalmDark
                 string id = __instance.name ?? "";
                 if (!Keep.TryGetValue(id, out keep))
                 {
-                    // Unnamed gradients pass only by the nav menu class, and then take keep 0.
+                    // Gradients not named in Keep pass only by the nav menu class, and then take keep 0.
                     if (!__instance.ClassListContains("frame-tactics-nav-menu")) return;
                     keep = 0f;
                 }

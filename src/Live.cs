@@ -99,11 +99,11 @@ internal static class Live
                 foreach (var kv in rec)
                 {
                     var n = Name(kv.Key);
-                    var five = kv.Value?.Get()?.TryCast<Record>();
-                    if (n == null || five == null) continue;
+                    var attr = kv.Value?.Get()?.TryCast<Record>();
+                    if (n == null || attr == null) continue;
                     var score = float.NaN;
                     string? display = null;
-                    foreach (var axis in five)
+                    foreach (var axis in attr)
                     {
                         var an = Name(axis.Key);
                         var s = axis.Value?.AsString();
@@ -125,13 +125,13 @@ internal static class Live
                 var childName = Il2CppSystem.MemoryExtensions.AsSpan("calmdark");
                 // The radar paths read through a child key with "teamrequestingreport" aliased to
                 // human.Team, so the lowercase "player." paths resolve under that scope.
-                var key2 = BindingUtils.CreateUniqueChild(sb, key, childName, default);
+                var childKey = BindingUtils.CreateUniqueChild(sb, key, childName, default);
                 var alias = Il2CppSystem.MemoryExtensions.AsSpan("teamrequestingreport");
-                sb.SetAlias(ref key2, ref alias, team, default);
+                sb.SetAlias(ref childKey, ref alias, team, default);
                 // Each answer replaces the radar list with at most one radar, and RadarAnswered is
                 // set even when nothing was read.
-                AskRaw(sb, key2, "player.AnalysisVisualisations.DefaultObservation", true, tv => { var r = ReadRadar(tv?.Get()?.TryCast<Record>(), v); v.Radars.Clear(); if (r != null) v.Radars.Add(r); v.RadarAnswered = true; });
-                AskRaw(sb, key2, "player.AnalysisVisualisations.DefaultObservation.Competition.Name", true, tv => { var c = tv?.AsString(); if (Readable(c)) v.Competition = c; });
+                AskRaw(sb, childKey, "player.AnalysisVisualisations.DefaultObservation", true, tv => { var r = ReadRadar(tv?.Get()?.TryCast<Record>(), v); v.Radars.Clear(); if (r != null) v.Radars.Add(r); v.RadarAnswered = true; });
+                AskRaw(sb, childKey, "player.AnalysisVisualisations.DefaultObservation.Competition.Name", true, tv => { var c = tv?.AsString(); if (Readable(c)) v.Competition = c; });
             }
             catch (Exception e)
             {
@@ -171,10 +171,10 @@ internal static class Live
         Keep.Add(cb);
         var aKey = key;
         var aPath = Il2CppSystem.MemoryExtensions.AsSpan(path);
-        Il2CppSystem.Object aW = new(); Keep.Add(aW);
+        Il2CppSystem.Object owner = new(); Keep.Add(owner);
         // The returned key, not the requested one, is what Unbind needs later, so that key is
         // stored.
-        var k = b.Bind(ref aKey, ref aPath, aW, cb);
+        var k = b.Bind(ref aKey, ref aPath, owner, cb);
         _bound.Add((b, k, cb));
     }
 
@@ -193,16 +193,16 @@ internal static class Live
         Keep.Add(cb);
         var aKey = key;
         var aPath = Il2CppSystem.MemoryExtensions.AsSpan(path);
-        Il2CppSystem.Object aW = new(); Keep.Add(aW);
+        Il2CppSystem.Object owner = new(); Keep.Add(owner);
         Bindings.Key scKey = default;
         // Scoped binds only record the key when TryBindWithinScope succeeds. A failed bind leaves
         // nothing to unbind.
         if (within)
         {
-            if (BindingUtils.TryBindWithinScope(b, ref aKey, ref aPath, aW, cb, ref scKey))
+            if (BindingUtils.TryBindWithinScope(b, ref aKey, ref aPath, owner, cb, ref scKey))
                 _bound.Add((b, scKey, cb));
         }
-        else _bound.Add((b, b.Bind(ref aKey, ref aPath, aW, cb), cb));
+        else _bound.Add((b, b.Bind(ref aKey, ref aPath, owner, cb), cb));
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ internal static class MacQuit
     /// Held in a static field so the converted delegate stays referenced while it is subscribed to
     /// Application.quitting.
     /// </summary>
-    private static Il2CppSystem.Action? _ref;
+    private static Il2CppSystem.Action? _quitHandler;
 
     [DllImport("libc", EntryPoint = "_exit")]
     private static extern void libc_exit(int code);
@@ -33,8 +33,8 @@ internal static class MacQuit
         try
         {
             // IL2CPP needs the quitting event subscriber as an Il2CppSystem.Action.
-            _ref = DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(OnQuitting));
-            Application.quitting += _ref;
+            _quitHandler = DelegateSupport.ConvertDelegate<Il2CppSystem.Action>(new Action(OnQuitting));
+            Application.quitting += _quitHandler;
             Plugin.L.LogInfo("Mac: quit guard armed (ends the process before the loader's teardown abort)");
         }
         catch (Exception e) { Plugin.L.LogWarning($"Mac: quit guard unavailable ({e.Message})"); }

@@ -64,8 +64,8 @@ internal static class Verdict
                     var e = p.Value;
                     players[p.Name] = new Entry
                     {
-                        Name = dr(e, "name"), Club = dr(e, "club"), Label = dr(e, "label"),
-                        Profile = dr(e, "profile"), Reason = dr(e, "reason"), Fee = dr(e, "fee"),
+                        Name = Str(e, "name"), Club = Str(e, "club"), Label = Str(e, "label"),
+                        Profile = Str(e, "profile"), Reason = Str(e, "reason"), Fee = Str(e, "fee"),
                         Rank = e.TryGetProperty("rank", out var rn) && rn.TryGetInt32(out var iv) ? iv : null
                     };
                 }
@@ -167,9 +167,9 @@ internal static class Verdict
                 foreach (var sec in secs.EnumerateArray())
                     if (sec.TryGetProperty("entries", out var ens) && ens.ValueKind == System.Text.Json.JsonValueKind.Array)
                         foreach (var en in ens.EnumerateArray())
-                            if (en.TryGetProperty("row", out var inc) && S(inc, "kind") == "squad")
+                            if (en.TryGetProperty("row", out var row) && S(row, "kind") == "squad")
                             {
-                                var uid = S(inc, "uid"); var mk = S(en, "market");
+                                var uid = S(row, "uid"); var mk = S(en, "market");
                                 if (uid != null && mk != null) curated[uid] = mk;
                             }
             // every uid from either pass gets its line, its notes and the curated note
@@ -252,6 +252,6 @@ internal static class Verdict
         click.Dispose();
     }
 
-    internal static string dr(JsonElement e, string k) =>
+    internal static string Str(JsonElement e, string k) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }
