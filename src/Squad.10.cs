@@ -111,7 +111,7 @@ public partial class Squad : MonoBehaviour
             }
             // The event is positioned at _menuPos, so the menu opens where the user clicked rather
             // than at the game header's own spot.
-            var press = PointerUpEvent.GetPooled(UnityEngine.EventType.MouseUp, (Vector3)_menuPos, Vector2.zero, 1, 1, EventModifiers.None, 0);
+            var press = PointerUpEvent.GetPooled(UnityEngine.EventType.MouseUp, _menuPos, Vector2.zero, 1, 1, EventModifiers.None, 0);
             press.target = h.Cast<IEventHandler>();
             ContextMenuDescriptionManipulator.PopulateEvent(press, h, FloatingElement.Anchor.BottomLeft, CascadingMenu.CascadeDirection.Right, true);
             // The pooled event is returned once PopulateEvent has used it. Holding on to it after
@@ -280,7 +280,7 @@ public partial class Squad : MonoBehaviour
     /// </summary>
     private static readonly Regex Money = new(@"^(?<pre>[^\d]*)(?<num>\d[\d.,]*)\s?(?<mul>[KkMm]?)(?<post>.*)$");
 
-    private static string _show = "all";            // all | xi | bench
+    private static string _show = "all";            // all | xi | available | injured | flagged
     private static readonly HashSet<string> _sortLogged = new();
 
     /// <summary>
@@ -290,7 +290,7 @@ public partial class Squad : MonoBehaviour
 
     private static readonly Dictionary<string, (Color bg, Color? fg)> _chipColours = new();
 
-    private static int _xAt = -1, _xLeaveAt = -1;
+    private static int _statusOpenAt = -1, _statusCloseAt = -1;
 
     private static Dictionary<string, VisualElement> _rowCache = new(), _rowNext = new();
     private static int _menuAt = -1, _menuFix = -1;

@@ -420,7 +420,7 @@ public partial class Squad : MonoBehaviour
                 else if (InXI(s)) L(el2, "calmdark-squad__text calmdark-squad__pick--xi", s);
                 continue;
             }
-            if (DrawV5(el2, c, cell, who)) continue;
+            if (DrawMeter(el2, c, cell, who)) continue;
 
             var first = true;
             foreach (var b in cell.Bits)
@@ -531,7 +531,7 @@ public partial class Squad : MonoBehaviour
                         break;
                 }
             }
-            ToneV5(el2, c, who);
+            ToneCell(el2, c, who);
             if (c.Id == "inf-team") WireStatuses(el2, cell); // fitness pill: their popup, ours
         }
     }

@@ -80,8 +80,8 @@ public partial class Squad : MonoBehaviour
         bool assigned;
         if (dragging)
         {
-            FMDropTarget tile = RowDrop(pid);
-            assigned = tile != null && DropOn(dnd, tile, pid, slot);
+            FMDropTarget dst = RowDrop(pid);
+            assigned = dst != null && DropOn(dnd, dst, pid, slot);
         }
         else
             assigned = PickSlot(pid, slot);

@@ -320,7 +320,7 @@ namespace CalmDark
                 All(t, x => x.ClassListContains("sitext"), texts, 40);
                 // A Value text is held until the next Title text and then paired as (value,
                 // title). A Value with no following Title is dropped.
-                string namePending = null;
+                string valuePending = null;
                 foreach (var te in texts) {
                     var s = Faces.Plain(te.TryCast<SIText>()?.text);
                     if (string.IsNullOrEmpty(s)) continue;
@@ -335,9 +335,9 @@ namespace CalmDark
                                    : (te.ClassListContains("orange") || te.ClassListContains("amber") || te.ClassListContains("yellow")) ? "warn" : null;
                             break;
                         case "description": if (h.Note == null) h.Note = s; break;
-                        case "Value": namePending = s; break;
+                        case "Value": valuePending = s; break;
                         case "Title":
-                            if (namePending != null) { h.Pairs.Add((namePending, s)); namePending = null; }
+                            if (valuePending != null) { h.Pairs.Add((valuePending, s)); valuePending = null; }
                             break;
                     }
                 }

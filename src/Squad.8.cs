@@ -49,8 +49,7 @@ public partial class Squad : MonoBehaviour
         foreach ((string key, string label, int n) in new[]
             { ("all", "All", all), ("xi", "XI", xi), ("available", "Available", avail), ("injured", "Injured", inj), ("flagged", "Flagged", flag) })
         {
-            string k = key; // capture
-            VisualElement pill = Chip(_quick, $"{Tr.T(label)} {n}", () => { _show = k; _sig = null; Burst(); });
+            VisualElement pill = Chip(_quick, $"{Tr.T(label)} {n}", () => { _show = key; _sig = null; Burst(); });
             pill.AddToClassList("calmdark-squad__pill");
             if (_show == key) pill.AddToClassList("calmdark-squad__pill--on");
         }
@@ -92,12 +91,11 @@ public partial class Squad : MonoBehaviour
         return cl.Contains("asc") || cl.Contains("up") ? 1 : 2;
     }
 
-    // -------- squad: filters, sorting, groups (all over FM's own figures) --------
     private static bool IsCond(string id) => id == "condition-icon" || id == "condition";
     private static bool IsShp(string id) => id == "match-sharpness" || id == "sharpness";
     private static bool IsMeter(string id) => IsCond(id) || IsShp(id);
     // condition and sharpness as a label + bar; an injured player's condition shows the injury
-    private static bool DrawV5(VisualElement ce, Col col, Cell cell, string? who)
+    private static bool DrawMeter(VisualElement ce, Col col, Cell cell, string? who)
     {
         if (who == null) return false;
         if (IsMeter(col.Id))
@@ -128,13 +126,13 @@ public partial class Squad : MonoBehaviour
 
     // tint by what the figure means: the average rating by its value, morale
     // and happiness by FM's own icon classes
-    private static void ToneV5(VisualElement ce, Col col, string? who)
+    private static void ToneCell(VisualElement ce, Col col, string? who)
     {
         if (col.Id == "average-rating")
         {
-            Label? pann = null;
-            for (int i = 0; i < ce.hierarchy.childCount && pann == null; i++) pann = ce.hierarchy.ElementAt(i).TryCast<Label>();
-            double? v = pann == null ? (double?)null : Rating(pann.text);
+            Label? label = null;
+            for (int i = 0; i < ce.hierarchy.childCount && label == null; i++) label = ce.hierarchy.ElementAt(i).TryCast<Label>();
+            double? v = label == null ? null : Rating(label.text);
             // A null rating compares false and gets no tint. Values from 6.5 up to but not
             // including 7 stay untinted, so 6.8 gets no tint.
             if (v >= 7) ce.AddToClassList("calmdark-squad__cell--good");
@@ -148,10 +146,9 @@ public partial class Squad : MonoBehaviour
             // and playing time also warn on a playing-time figure of -15 or
             // less (above -100)
             bool fineKnown = col.Id.Contains("happiness") || col.Id.Contains("playing-time");
-            int ptParsed;
             // -15 warns and -14 does not. -100 and below never warn. A missing or unparsable
             // figure never warns.
-            bool warn = fineKnown && int.TryParse(Val(who ?? "", "pt-happy"), out ptParsed) && ptParsed <= -15 && ptParsed > -100;
+            bool warn = fineKnown && int.TryParse(Val(who ?? "", "pt-happy"), out int ptParsed) && ptParsed <= -15 && ptParsed > -100;
             foreach (VisualElement sv in Leaves(ce))
             {
                 string cl = " " + Classes(sv) + " ";
@@ -185,7 +182,7 @@ public partial class Squad : MonoBehaviour
         if (string.IsNullOrWhiteSpace(s)) return null;
         // Commas become points so a "6,8" reads as 6.8 under the invariant culture.
         return double.TryParse(s.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : (double?)null;
+            System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : null;
     }
 
     // one section of the side panel: a title in the display face and an
@@ -318,7 +315,7 @@ public partial class Squad : MonoBehaviour
         // Leaving does not close at once. It schedules a close 15 frames on, and only if this cell
         // owns the open list. TickStatuses performs the close, and re-entering the cell clears the
         // pending time in OpenStatuses.
-        Action<PointerLeaveEvent> leave = _ => { if (ReferenceEquals(_xCell, ce)) _xLeaveAt = UnityEngine.Time.frameCount + 15; };
+        Action<PointerLeaveEvent> leave = _ => { if (ReferenceEquals(_statusCell, ce)) _statusCloseAt = UnityEngine.Time.frameCount + 15; };
         var cbIn = DelegateSupport.ConvertDelegate<EventCallback<PointerEnterEvent>>(open);
         var cbOut = DelegateSupport.ConvertDelegate<EventCallback<PointerLeaveEvent>>(leave);
         // The managed lambdas and their converted IL2CPP callbacks are held in Keep so they stay
@@ -336,18 +333,18 @@ public partial class Squad : MonoBehaviour
         if (el == null) { Plugin.L.LogInfo("squad: no FM status list above the chip"); return; }
         // Same list at the same anchor means the cursor came back before the close fired, so the
         // list stays as it is.
-        if (_xList != null && _xList.Pointer == el.Pointer && ReferenceEquals(_xAnchor, anchor))
+        if (_statusList != null && _statusList.Pointer == el.Pointer && ReferenceEquals(_statusAnchor, anchor))
         {
-            _xLeaveAt = -1; // back on the cell, still showing: keep it
+            _statusCloseAt = -1; // back on the cell, still showing: keep it
             return;
         }
         // Any previous list is closed before its state is overwritten, and FM's tooltip is hidden
         // so it does not sit over the list.
         CloseStatuses();
         try { SI.Bindable.Tooltip.s_visuals?.Hide(); } catch { }
-        // _xShown starts false so TickStatuses waits for FM's deferred show before moving the
+        // _statusShown starts false so TickStatuses waits for FM's deferred show before moving the
         // float.
-        _xList = el; _xAnchor = anchor; _xCell = cell; _xAt = UnityEngine.Time.frameCount; _xLeaveAt = -1; _xShown = false;
+        _statusList = el; _statusAnchor = anchor; _statusCell = cell; _statusOpenAt = UnityEngine.Time.frameCount; _statusCloseAt = -1; _statusShown = false;
         el.Expand(); // FM measures and shows the list itself (deferred a frame)
     }
 
@@ -356,22 +353,22 @@ public partial class Squad : MonoBehaviour
     // closes once the cursor has left the cell and is not over the list
     private static void TickStatuses()
     {
-        if (_xList == null) return;
+        if (_statusList == null) return;
         int now = UnityEngine.Time.frameCount;
         // The row was rebuilt or the list detached, so the list is closed and the state cleared.
-        if (_xAnchor == null || _xAnchor.panel == null || _xList.panel == null) { CloseStatuses(); return; }
-        SI.UI.FloatingElement? f = _xList.m_floatingElement;
-        if (!_xShown)
+        if (_statusAnchor == null || _statusAnchor.panel == null || _statusList.panel == null) { CloseStatuses(); return; }
+        SI.UI.FloatingElement? f = _statusList.m_floatingElement;
+        if (!_statusShown)
         {
             if (f != null && f.IsVisible)
             {
-                f.Show(_xAnchor, false, false, true); // show FM's float at our anchor
+                f.Show(_statusAnchor, false, false, true); // show FM's float at our anchor
                 try { f.ConfigureFullScreenFloatingBlock(false); } catch { } // the statuses path must not steal the cursor: no blocker
-                _xCell?.AddToClassList("calmdark-squad__cell--open");
-                _xShown = true;
-                if (Plugin.Debug) Plugin.L.LogInfo($"squad: FM's statuses shown at our row (+{now - _xAt}f)");
+                _statusCell?.AddToClassList("calmdark-squad__cell--open");
+                _statusShown = true;
+                if (Plugin.Debug) Plugin.L.LogInfo($"squad: FM's statuses shown at our row (+{now - _statusOpenAt}f)");
             }
-            else if (now - _xAt > 30)
+            else if (now - _statusOpenAt > 30)
             {
                 // After 30 frames with no visible float, the open is abandoned rather than polled
                 // forever.
@@ -382,21 +379,21 @@ public partial class Squad : MonoBehaviour
         }
         // FM dismissed the list itself, so only our state and the cell class are cleared, without
         // calling Close again.
-        if (f == null || !f.IsVisible) { _xCell?.RemoveFromClassList("calmdark-squad__cell--open"); _xList = null; _xAnchor = null; _xCell = null; return; }
+        if (f == null || !f.IsVisible) { _statusCell?.RemoveFromClassList("calmdark-squad__cell--open"); _statusList = null; _statusAnchor = null; _statusCell = null; return; }
         // -1 means no close is pending, so only a scheduled time that has been reached closes the
         // list.
-        if (_xLeaveAt > 0 && now >= _xLeaveAt)
+        if (_statusCloseAt > 0 && now >= _statusCloseAt)
         {
             // A cursor over the list itself keeps it open and cancels the pending close.
-            if (_xList.m_mouseOverFloatingElement) { _xLeaveAt = -1; return; }
+            if (_statusList.m_mouseOverFloatingElement) { _statusCloseAt = -1; return; }
             CloseStatuses();
         }
     }
     private static void CloseStatuses()
     {
-        try { _xList?.Close(); } catch { }
-        _xCell?.RemoveFromClassList("calmdark-squad__cell--open");
-        _xList = null; _xAnchor = null; _xCell = null; _xShown = false; _xLeaveAt = -1;
+        try { _statusList?.Close(); } catch { }
+        _statusCell?.RemoveFromClassList("calmdark-squad__cell--open");
+        _statusList = null; _statusAnchor = null; _statusCell = null; _statusShown = false; _statusCloseAt = -1;
     }
 
     // every point off the first series of an FM line chart; null when

@@ -16,7 +16,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace CalmDark {
-  // The squad sheet: the starting eleven as a plain table.
   public partial class Squad : MonoBehaviour {
     static void RowCacheStart(Data d) {
       var sb = new System.Text.StringBuilder();
@@ -101,22 +100,22 @@ namespace CalmDark {
           var key = PickKey(picked); if (key == null) continue;
           var f = forced.GetValueOrDefault(key); var inj = Injured(who);
           forced[key] = (f.all + 1, f.injured + (inj ? 1 : 0));
-          // An injured pick whose mask names a slot is also counted under his key; line 110 then
-          // skips that key so he is not ringed twice.
-          if (inj) { var ti = SlotOfMask(MaskOf(r)); if (ti != null) ownSlots.Add(ti); }
+          // An injured pick whose mask names a slot is also counted under his key; the ownSlots check
+          // below skips that key so he is not ringed twice.
+          if (inj) { var slot = SlotOfMask(MaskOf(r)); if (slot != null) ownSlots.Add(slot); }
         }
       var labels = new List<(VisualElement fm, string key)>();
       foreach (var b in buttons)
       {
         var texts = new List<string>(); AllText(b, texts, 0);
-        var (role, wing) = texts.Count > 0 ? SlotRole(texts[0]) : ((string)null, 'C');
+        var (role, wing) = texts.Count > 0 ? SlotRole(texts[0]) : (null, 'C');
         labels.Add((b, role == null ? null : role + wing));
       }
       foreach (var (fm, key) in labels)
       {
         var mark = false;
         // the button's own label is a slot an injured pick's position mask names
-        var own = Label0(fm);
+        var own = ButtonLabel(fm);
         if (own != null && ownSlots.Contains(own)) mark = true;
         else if (key != null && forced.TryGetValue(key, out var f) && f.injured > 0
                  && !ownSlots.Any(x => SlotRoleKey(x) == key))
@@ -174,10 +173,10 @@ namespace CalmDark {
     static string SlotRoleKey(string slot)
     {
       var (role, wing) = SlotRole(slot);
-      return role == null ? (string)null : role + wing;
+      return role == null ? null : role + wing;
     }
     // The first text inside a button, or null.
-    static string Label0(VisualElement b) { var t = new List<string>(); AllText(b, t, 0); return t.Count > 0 ? t[0] : null; }
+    static string ButtonLabel(VisualElement b) { var t = new List<string>(); AllText(b, t, 0); return t.Count > 0 ? t[0] : null; }
     // Show the table's scrollbars as slim 6px tracks without their minus and plus buttons; the
     // horizontal one only when the table scrolls sideways.
     internal static void SlimScroller(ScrollView sv, bool sideways = false)

@@ -94,10 +94,10 @@ namespace CalmDark
         private static Data _lastSide;
         private static bool _tipLogged;
         private static UIElements.VisualElement _quick;
-        private static ExpandingList _xList;
-        private static UIElements.VisualElement _xAnchor;
-        private static UIElements.VisualElement _xCell;
-        private static bool _xShown;
+        private static ExpandingList _statusList;
+        private static UIElements.VisualElement _statusAnchor;
+        private static UIElements.VisualElement _statusCell;
+        private static bool _statusShown;
         private static string _rowColSig;
         private static int _rowsReused;
         private static int _rowsBuilt;

@@ -5,7 +5,7 @@ using SI.UI;
 
 namespace CalmDark;
 
-// squad face, hook: arms the squad face on grid elements attached under the squad screen
+// Arms the squad face on grid elements attached under the squad screen
 [HarmonyPatch]
 internal static class SquadHook
 {

@@ -267,8 +267,8 @@ public class SquadProbe : MonoBehaviour
         // Overprovisioning is turned on before the height is raised.
         target.EnableOverprovisioning();
         // 32px rows, a little over the item count.
-        target.style.minHeight = (float)((target.ItemCount + 2) * 32);
-        target.style.height = (float)((target.ItemCount + 2) * 32);
+        target.style.minHeight = (target.ItemCount + 2) * 32;
+        target.style.height = (target.ItemCount + 2) * 32;
         _expanded = target;
         // The result is read 30 frames later, which gives layout and row building time to catch
         // up.
