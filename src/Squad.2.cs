@@ -362,9 +362,6 @@ public partial class Squad : MonoBehaviour
         if (who != null)
         {
             _rowEls.Add((el, who));
-            // Ctrl from FM's own event, not our key poll: the bind rebuild can
-            // restore a row between the click and the poll, so the poll read
-            // up while this event, captured before any of it, carried none.
             RowClick(el, (ctrl, shift) =>
             {
                 // The column handler got this one first.
@@ -399,28 +396,27 @@ public partial class Squad : MonoBehaviour
         for (var i = 0; i < d.Cols.Count && i < r.Cells.Count; i++)
         {
             var c = d.Cols[i]; var cell = r.Cells[i];
-            var el2 = Box(el, "calmdark-squad__cell"); Width(el2, c);
+            var ce = Box(el, "calmdark-squad__cell"); Width(ce, c);
             // Graphic parts stack in a column in their own box, so the group
             // can centre on the cell while each bar keeps FM's own width.
-            var bars = cell.Bars ? Box(el2, "calmdark-squad__bars") : null;
+            var bars = cell.Bars ? Box(ce, "calmdark-squad__bars") : null;
             var name = c.Id == "portrait-name";
-            if (name) el2.AddToClassList("calmdark-squad__cell--name");
+            if (name) ce.AddToClassList("calmdark-squad__cell--name");
 
             if (c.Id == "position-dropdown")
             {
                 // FM's own picker, anchored to the cell so the panel opens
                 // where the field sits. Whatever the control shows is shown.
                 var s = PickedOf(r, d, who);
-                el2.AddToClassList("calmdark-squad__cell--pick");
-                var anchor = el2; var w = who;
-                Click(el2, () => { _cellClick = true; if (!ArmedClick(w)) OpenPick(w, anchor); });
+                ce.AddToClassList("calmdark-squad__cell--pick");
+                Click(ce, () => { _cellClick = true; if (!ArmedClick(who)) OpenPick(who, ce); });
                 // The "Sub" label keeps the picked value minus its first character, so s must be
                 // at least one character long here.
-                if (Sub(s)) L(el2, "calmdark-squad__text calmdark-squad__pick--sub", "Sub " + s[1..]);
-                else if (InXI(s)) L(el2, "calmdark-squad__text calmdark-squad__pick--xi", s);
+                if (Sub(s)) L(ce, "calmdark-squad__text calmdark-squad__pick--sub", "Sub " + s[1..]);
+                else if (InXI(s)) L(ce, "calmdark-squad__text calmdark-squad__pick--xi", s);
                 continue;
             }
-            if (DrawMeter(el2, c, cell, who)) continue;
+            if (DrawMeter(ce, c, cell, who)) continue;
 
             var first = true;
             foreach (var b in cell.Bits)
@@ -429,7 +425,7 @@ public partial class Squad : MonoBehaviour
                 {
                     case Kind.Text:
                     {
-                        var t = L(el2, first ? "calmdark-squad__text" : "calmdark-squad__text calmdark-squad__text--sub", b.Text);
+                        var t = L(ce, first ? "calmdark-squad__text" : "calmdark-squad__text calmdark-squad__text--sub", b.Text);
                         first = false;
                         if (name && cell.Link != null)
                         {
@@ -447,13 +443,12 @@ public partial class Squad : MonoBehaviour
                     }
                     case Kind.Chip:
                     {
-                        var chip = L(el2, "calmdark-squad__chip-flag calmdark-squad__chip-flag--" + b.Tone, b.Text);
+                        var chip = L(ce, "calmdark-squad__chip-flag calmdark-squad__chip-flag--" + b.Tone, b.Text);
                         Paint(chip, b.Bg, b.Fg);
                         // FM's own toggle, looked up by its text at click
                         // time (the grid re-binds its players, so an old one
                         // may belong to someone else now).
-                        var bar = b.El; var label = b.Text;
-                        Click(chip, () => PressChip(bar, label));
+                        Click(chip, () => PressChip(b.El, b.Text));
                         Tip(chip, b.El);
                         break;
                     }
@@ -464,7 +459,7 @@ public partial class Squad : MonoBehaviour
                         img.pickingMode = PickingMode.Ignore;
                         img.style.width = b.W;
                         img.style.height = b.H;
-                        el2.Add(img);
+                        ce.Add(img);
                         // The flag is cleared in finally, so a load that throws cannot leave later
                         // loads marked as ours.
                         Faces.Ours = true; // the load we start here is ours (see Faces)
@@ -488,7 +483,7 @@ public partial class Squad : MonoBehaviour
                         // A flex box shrinks children below their width; a
                         // circle that got squashed this way drew as a sliver.
                         gauge.style.flexShrink = 0;
-                        el2.Add(gauge);
+                        ce.Add(gauge);
                         // The AUGMENTED _OnInit opens by resetting the shown
                         // value to zero, which undoes every value setter the
                         // bind may have run on this object while it sat in the
@@ -523,16 +518,16 @@ public partial class Squad : MonoBehaviour
                             // fill their columns.
                             v.style.alignSelf = Align.FlexEnd;
                         }
-                        (bars ?? el2).Add(v);
+                        (bars ?? ce).Add(v);
                         break;
                     }
                     case Kind.Chart:
-                        DrawChart(el2, b, who);
+                        DrawChart(ce, b, who);
                         break;
                 }
             }
-            ToneCell(el2, c, who);
-            if (c.Id == "inf-team") WireStatuses(el2, cell); // fitness pill: their popup, ours
+            ToneCell(ce, c, who);
+            if (c.Id == "inf-team") WireStatuses(ce, cell); // fitness pill: their popup, ours
         }
     }
 
@@ -641,9 +636,7 @@ public partial class Squad : MonoBehaviour
             // The pointer-up position and frame are stored before the action runs, so the menu it
             // opens can anchor and time itself from them.
             _menuPos = ev.position;
-            // Which frame the gesture was on. FM gets the second click too,
-            // so it may open a menu of its own over ours; ours gives way to
-            // it when it does (Bursts).
+            // Which frame the gesture was on.
             _menuAt = Time.frameCount;
             try { act(); }
             catch (Exception ex) { Plugin.L.LogWarning($"squad: right click failed: {ex.Message}"); }

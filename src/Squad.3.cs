@@ -319,7 +319,7 @@ namespace CalmDark
             if (_table == null)
                 return;
 
-            BindingSubsystem subsystem = ((StreamedListView)_table).RequireBindings();
+            BindingSubsystem subsystem = _table.RequireBindings();
             if (subsystem == null)
                 return;
 

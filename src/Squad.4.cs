@@ -16,7 +16,6 @@ using UnityEngine.UIElements;
 
 namespace CalmDark {
     public partial class Squad : MonoBehaviour {
-        // §helpers
         static System.DateTime? Date(string s) {
             if (string.IsNullOrEmpty(s)) return null;
             var code = GameDateRx.Match(s);
@@ -403,8 +402,8 @@ namespace CalmDark {
             }
 
             // Contracts ending within 18 months of the game date.
-            var season = Dossier.View.GameDate(anyAttached);
-            if (season.HasValue) {
+            var gameDate = Dossier.View.GameDate(anyAttached);
+            if (gameDate.HasValue) {
                 var chasing = new List<(string who, System.DateTime when)>();
                 foreach (var id in squad) {
                     if (!_mem.TryGetValue(id, out var cols)) continue;
@@ -413,7 +412,7 @@ namespace CalmDark {
                         if (kv.Key.Contains("contract") || kv.Key.Contains("expir")) { end = Date(kv.Value); if (end.HasValue) break; }
                     // "Within 18 months" is measured from the game date, so a contract already
                     // past counts too.
-                    if (end.HasValue && end.Value < season.Value.AddMonths(18)) chasing.Add((id, end.Value));
+                    if (end.HasValue && end.Value < gameDate.Value.AddMonths(18)) chasing.Add((id, end.Value));
                 }
                 if (chasing.Count > 0) notes.Add(("Renewal window",
                     $"{chasing.Count} under 18 months: {string.Join(", ", chasing.OrderBy(s => s.when).Select(s => Surname(s.who)))}", "info"));

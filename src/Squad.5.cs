@@ -246,7 +246,7 @@ public partial class Squad : MonoBehaviour
             // The search looks upward first, stopping at the table. Failing that, it searches
             // breadth-first below the row, skipping the root itself because the upward walk has
             // already tested it.
-            for (var p = (VisualElement)row.Root; p != null && p != (VisualElement)_table!; p = p.hierarchy.parent)
+            for (var p = (VisualElement)row.Root; p != null && p != _table; p = p.hierarchy.parent)
             {
                 var t = p.TryCast<FMDropTarget>();
                 if (t != null) return t;
@@ -257,7 +257,7 @@ public partial class Squad : MonoBehaviour
             {
                 var c = q.Dequeue();
                 var t = c.TryCast<FMDropTarget>();
-                if (t != null && c != (VisualElement)row.Root) return t;
+                if (t != null && c != row.Root) return t;
                 for (int i = 0; i < c.hierarchy.childCount; i++) q.Enqueue(c.hierarchy.ElementAt(i));
             }
             // Only the first row matching the player is searched.
@@ -363,7 +363,7 @@ public partial class Squad : MonoBehaviour
         // Only the primary button can start a slot drag.
         if (button != 0 || target == null || _showFM || _list == null || _list.panel == null || _slotSel == null) return;
         if (!Within(target, _slotSel)) return;
-        for (var p = target; p != null && p != (VisualElement)_slotSel; p = p.hierarchy.parent)
+        for (var p = target; p != null && p != _slotSel; p = p.hierarchy.parent)
         {
             if (p.TryCast<SIButton>() == null) continue;
             var tx = new List<string>();

@@ -129,8 +129,7 @@ namespace CalmDark
 
         public static void Fail(string where, Exception ex)
         {
-            // Once set, On stays false, so Update does nothing more until the flag is cleared
-            // elsewhere.
+            // Once set, On stays false, so Update does nothing more.
             _failed = true;
             Plugin.L.LogWarning($"squad list off ({where}): {ex.Message}\n{ex.StackTrace}");
             // Release may itself throw on a half-built state; that is swallowed so a failure never
